@@ -1,0 +1,14 @@
+/*
+ * Why the player is away; Background, value 0, is the default.
+ */
+namespace TimeControl.Core;
+
+//
+//     What's here:
+//       - Background: Alt-Tab while the game still runs · Menu: pause or settings menu
+//
+public enum AwayReason
+{
+    Background,
+    Menu,
+}

@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace TimeControl.Core;
+
+/// <summary>One answer off a page: what the page now is, and which buttons it showed.</summary>
+public readonly record struct ButtonsReply(ButtonsOnPage OnPage, IReadOnlyList<int> Clicks);
