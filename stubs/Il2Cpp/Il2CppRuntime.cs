@@ -1,0 +1,80 @@
+/*
+ * Stand-in for Il2CppInterop.Runtime: class pointers, native field lookups and type objects. The
+ * native fields are the managed fields of the stand-in classes, found by name, so a read through a
+ * field pointer reads the stand-in object's field.
+ */
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Il2CppInterop.Runtime.InteropTypes;
+
+namespace Il2CppInterop.Runtime;
+
+/// <summary>Native class and field handles.</summary>
+public static class IL2CPP
+{
+    private static readonly Dictionary<nint, Type> Classes = new();
+    private static readonly Dictionary<nint, FieldInfo> Fields = new();
+
+    internal static nint ClassOf(Type type)
+    {
+        lock (Classes)
+        {
+            foreach (KeyValuePair<nint, Type> known in Classes)
+            {
+                if (known.Value == type) return known.Key;
+            }
+
+            nint pointer = Il2CppObjectBase.NewPointer();
+            Classes[pointer] = type;
+            return pointer;
+        }
+    }
+
+    /// <summary>The handle of the named field of the class, or zero when it has none.</summary>
+    public static nint GetIl2CppField(nint clazz, string fieldName)
+    {
+        lock (Classes)
+        {
+            if (!Classes.TryGetValue(clazz, out Type type)) return IntPtr.Zero;
+            FieldInfo field = type.GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (field == null) return IntPtr.Zero;
+            nint pointer = Il2CppObjectBase.NewPointer();
+            Fields[pointer] = field;
+            return pointer;
+        }
+    }
+
+    /// <summary>Reads the field behind a handle from GetIl2CppField on the object.</summary>
+    public static object ReadField(nint field, object instance)
+    {
+        lock (Classes)
+        {
+            return Fields.TryGetValue(field, out FieldInfo info) ? info.GetValue(instance) : null;
+        }
+    }
+}
+
+/// <summary>The native class pointer of T.</summary>
+public static class Il2CppClassPointerStore<T>
+{
+    /// <summary>The same pointer for the same T.</summary>
+    public static nint NativeClassPtr => IL2CPP.ClassOf(typeof(T));
+}
+
+/// <summary>Type objects of wrapped classes.</summary>
+public static class Il2CppType
+{
+    /// <summary>The type object of T; equal for the same T.</summary>
+    public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.For(typeof(T));
+}
+
+/// <summary>Turns managed delegates into wrapped ones.</summary>
+public static class DelegateSupport
+{
+    /// <summary>Wraps the delegate as TIl2Cpp.</summary>
+    public static TIl2Cpp ConvertDelegate<TIl2Cpp>(Delegate @delegate) where TIl2Cpp : class
+    {
+        return (TIl2Cpp)Activator.CreateInstance(typeof(TIl2Cpp), @delegate);
+    }
+}
