@@ -338,17 +338,17 @@ namespace TimeControl
                 // round, and Off leaves both off.
                 var queueSlowing = new QueueSlowSettings(
                     onQueueEmpty.Value == QueueEmptyAction.Slow, slowSpeed.Value);
-                // The with expression gives a new Settings value carrying the same members; the
-                // updated Alerts is set on it and the whole value is assigned back to
-                // ClockTicker.Settings below.
-                var alerts = ClockTicker.Settings with { };
-                var moduleAlerts = ClockTicker.Settings.Alerts;
                 // Only the Pause action reaches the alert settings; Slow travels in queueSlowing
                 // instead.
-                moduleAlerts.IsQueueEmptyOn = IsQueuePauseOn;
-                moduleAlerts.MoreOn = additions;
-                moduleAlerts.IsDangerWhileHoldingOn = isDangerWhileHoldingOn.Value;
-                alerts.Alerts = moduleAlerts;
+                var moduleAlerts = ClockTicker.Settings.Alerts with
+                {
+                    IsQueueEmptyOn = IsQueuePauseOn,
+                    MoreOn = additions,
+                    IsDangerWhileHoldingOn = isDangerWhileHoldingOn.Value,
+                };
+                // The with expression gives a new Settings value carrying the same members with the
+                // updated Alerts, and the whole value is assigned back to ClockTicker.Settings below.
+                var alerts = ClockTicker.Settings with { Alerts = moduleAlerts };
                 // Settings, Away and QueueSlowing are all replaced on every run, so a screen or
                 // queue change takes effect through the same Apply as an alert change.
                 ClockTicker.Settings = alerts;

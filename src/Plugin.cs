@@ -237,7 +237,7 @@ public sealed class Plugin : BasePlugin
                 isPauseOnDroneArrivalOn.Value,
                 AlertsConfig.IsQueuePauseOn,
                 AlertsConfig.MoreOn,
-                true);
+                ClockTicker.Settings.Alerts.IsDangerWhileHoldingOn);
             var clock = new ClockSettings(
                 isIdleFreezeOn.Value,
                 IdlePause.ClampDelay(idleDelay.Value),

@@ -11,6 +11,7 @@ using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes;
+using TimeControl.Core;
 using UnityEngine;
 
 namespace TimeControl.Adapters;

@@ -23,7 +23,7 @@ namespace TimeControl.Adapters;
 internal static class OptionalLive
 {
     /// <summary>Toolkit's BepInEx GUID.</summary>
-    public const string ToolkitGuid = "com.dev.survivallog.exiledtoolkit";
+    public const string ToolkitGuid = "com.dev.lorrinex.exiledtoolkit";
 
     public const string MissingNote = "Exiled's Toolkit is not installed, so settings are read once at start. Install Toolkit 0.4.0 or newer to change settings in game without a restart.";
 

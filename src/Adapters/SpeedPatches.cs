@@ -670,7 +670,7 @@ internal static partial class SpeedPatches
             // The world state decides which keys SpeedKeys treats as ours, together with the
             // controlled timer.
             bool isAfterDisaster = __instance._worldStateType == WorldStateType.Start;
-            GameTimer? timer = GameTimers.Controlled(GameClock.Timer(time), _isExpeditionOn);
+            GameTimer timer = GameTimers.Controlled(GameClock.Timer(time), _isExpeditionOn);
             // A pause toggle ends the frame, so the same press cannot also fire one of the game's
             // speed keys. An ignored pause key falls through to the checks below.
             if (IsPauseKeyDown() && TogglePause(__instance, time, isAfterDisaster, timer))
@@ -713,7 +713,7 @@ internal static partial class SpeedPatches
         return _pauseKey != KeyCode.None && Input.GetKeyDown(_pauseKey);
     }
 
-    private static bool TogglePause(HotKeyManager keys, GameTimeManager time, bool isAfterDisaster, GameTimer? timer)
+    private static bool TogglePause(HotKeyManager keys, GameTimeManager time, bool isAfterDisaster, GameTimer timer)
     {
         // The ignored case writes the whole key state once, to show why the key did nothing in
         // that spot.
@@ -838,7 +838,7 @@ internal static partial class SpeedPatches
 
     // Whether the keys are for the game now: a mode the keys work in, no
     // menu holding time, input on, no typing and no key being rebound.
-    private static bool AreKeysForTheGame(HotKeyManager keys, GameTimer? timer)
+    private static bool AreKeysForTheGame(HotKeyManager keys, GameTimer timer)
     {
         // Every one of these must hold. The first asks SpeedKeys whether the mode and timer allow
         // our keys, and the rest test the game's own input states and any text entry.

@@ -58,10 +58,10 @@ public sealed record AlertMemory(AlertReadings Last, AlertSet LowNeeds) {
         raised = raised.With(Alert.PlantRipe, now.PlantsRipened > 0);
         // Fires only when the hour crosses from day to night, e.g. 18 then 19; both hours must be
         // known.
-        raised = raised.With(Alert.Night, last.Hour is { } before && now.Hour is { } after
+        raised = raised.With(Alert.Dusk, last.Hour is { } before && now.Hour is { } after
                                                                   && !IsNight(before)
                                                                   && IsNight(after));
-        raised = raised.With(Alert.Daybreak, last.Hour is { } earlier && now.Hour is { } later
+        raised = raised.With(Alert.Dawn, last.Hour is { } earlier && now.Hour is { } later
                                                                       && IsNight(earlier)
                                                                       && !IsNight(later));
         return new(new(now, lowNeeds), raised);

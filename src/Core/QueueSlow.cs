@@ -47,15 +47,15 @@ public abstract record QueueSlow
 				: new(new Watching(0f), null, slowed.Before);
 
 	/// <summary>
-	/// Negative gears count as 0, so GEARED in gear 2 ranks 5, above GEARED_SHIFT at 2 and any
+	/// Negative gears count as 0, so Triple in gear 2 ranks 5, above Double at 2 and any
 	/// unlisted level at 1.
 	/// </summary>
 	static int Rank(GameSpeed speed) => speed.Level switch
 	{
-		GameSpeed.PAUSE        => 0,
-		GameSpeed.GEARED_SHIFT => 2,
-		GameSpeed.GEARED       => 3 + Max(speed.Gear, 0),
-		_                      => 1,
+		PauseToggle.Paused => 0,
+		PauseToggle.Double => 2,
+		PauseToggle.Triple => 3 + Max(speed.Gear, 0),
+		_                  => 1,
 	};
 
 	static QueueSlowStep Stay(QueueSlow state) => new(state, null, null);

@@ -18,7 +18,7 @@ public abstract record WaitChoice
     }
 
     /// <summary>Wait for <paramref name="Hours"/> of the given <paramref name="Kind"/>.</summary>
-    public sealed record WaitFor(WaitKind Kind, int Hours) : WaitChoice;
+    public sealed record WaitFor(WaitKind Kind, int Hours = 0) : WaitChoice;
 
     /// <summary>Set an alarm <paramref name="Hours"/> ahead.</summary>
     public sealed record AlarmIn(int Hours) : WaitChoice;

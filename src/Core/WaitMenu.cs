@@ -109,13 +109,13 @@ public static class WaitMenu
         if (input.Wait is WaitUntil.Waiting waiting)
             lines.Add(new WaitMenuLine(
                 WaitTexts.Waiting.Pick(isChinese) + GoalLabel(waiting.Goal, input.Reading, isChinese),
-                [new WaitMenuItem(CancelWaitId, cancel, isEnabled: true)]));
+                [new WaitMenuItem(CancelWaitId, cancel, IsEnabled: true)]));
 
         // The pending pause is shown as the clock hour of SecondOfDayAt for that time.
         if (input.QuickAlarmAt is { } alarm)
             lines.Add(new WaitMenuLine(
                 WaitTexts.AlarmAt.Pick(isChinese) + ClockHour.Label(input.Reading.SecondOfDayAt(alarm)),
-                [new WaitMenuItem(CancelAlarmId, cancel, isEnabled: true)]));
+                [new WaitMenuItem(CancelAlarmId, cancel, IsEnabled: true)]));
 
         // canWait gates every wait item; brew and queue also need IsBrewing or IsBusy, so they
         // show disabled rather than disappear.
@@ -140,7 +140,7 @@ public static class WaitMenu
         lines.Add(new WaitMenuLine(
             WaitTexts.AlarmIn.Pick(isChinese),
             HourSteps.Select(hours => new WaitMenuItem(
-                AlarmHoursBase + Step(hours), WaitTexts.Hours(hours).Pick(isChinese), isEnabled: true)).ToArray()));
+                AlarmHoursBase + Step(hours), WaitTexts.Hours(hours).Pick(isChinese), IsEnabled: true)).ToArray()));
 
         // IsActive highlights the clock button while a wait runs or a pause is pending.
         return new WaitMenuView(input.Page, input.Wait is WaitUntil.Waiting || input.QuickAlarmAt != null,

@@ -30,7 +30,7 @@ public abstract record WaitUntil
     {
     }
 
-    public static bool CanWait(GameTimer timer) => timer is GameTimer.Survival or GameTimer.Mining;
+    public static bool CanWait(GameTimer timer) => timer is GameTimer.DayClock or GameTimer.PrologueCountdown;
 
     public static WaitStep Begin(WaitUntil state, WaitGoal goal, GameSpeed running, GameTimer timer, int fastestGear)
     {

@@ -45,13 +45,45 @@ public static class IL2CPP
         }
     }
 
-    /// <summary>Reads the field behind a handle from GetIl2CppField on the object.</summary>
-    public static object ReadField(nint field, object instance)
+    /// <summary>
+    /// The size of a value of the class: a wrapped nullable is its has-value flag, padded to
+    /// four bytes, then its value.
+    /// </summary>
+    public static uint il2cpp_class_value_size(nint klass, ref uint align)
     {
         lock (Classes)
         {
-            return Fields.TryGetValue(field, out FieldInfo info) ? info.GetValue(instance) : null;
+            if (!Classes.TryGetValue(klass, out Type type)) return 0;
+            Type value = type.IsGenericType ? type.GetGenericArguments()[0] : type;
+            if (value.IsEnum) value = Enum.GetUnderlyingType(value);
+            align = 4;
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(value);
+            return (uint)(type.IsGenericType ? 4 + size : size);
         }
+    }
+
+    /// <summary>
+    /// Copies the field behind a handle from GetIl2CppField, of the object at the pointer, into
+    /// the buffer: a nullable as its has-value byte then, at offset four, its value.
+    /// </summary>
+    public static unsafe void il2cpp_field_get_value(nint obj, nint field, void* value)
+    {
+        FieldInfo info;
+        lock (Classes)
+        {
+            if (!Fields.TryGetValue(field, out info)) return;
+        }
+
+        object boxed = info.GetValue(Il2CppObjectBase.Find(obj));
+        byte* bytes = (byte*)value;
+        bool isNullable = Nullable.GetUnderlyingType(info.FieldType) != null;
+        if (isNullable)
+        {
+            bytes[0] = (byte)(boxed == null ? 0 : 1);
+            bytes += 4;
+        }
+
+        if (boxed != null) *(int*)bytes = Convert.ToInt32(boxed);
     }
 }
 
