@@ -30,7 +30,7 @@ public class Il2CppObjectBase
     }
 
     /// <summary>The object's native address.</summary>
-    public nint Pointer { get; }
+    public IntPtr Pointer { get; }
 
     /// <summary>The object as T, or null when it is not one.</summary>
     public T TryCast<T>() where T : Il2CppObjectBase => this as T;
