@@ -1,0 +1,93 @@
+/*
+ * Stand-in for the game's own code (GameCore.HotUpdate.Battle.Logic): the machines that run jobs
+ * (stove, barrel, dye vat, shredder, compressor) and the workbenches.
+ */
+using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime.InteropTypes;
+
+namespace GameCore.HotUpdate.Battle.Logic;
+
+/// <summary>A machine's job state, shared by the machines below.</summary>
+public class MachineComponent : AgentComponent
+{
+    /// <summary>True while a job runs.</summary>
+    public bool IsRunning { get; set; }
+
+    /// <summary>Jobs started so far.</summary>
+    public int Jobs { get; private set; }
+
+    /// <summary>Starts a job.</summary>
+    protected void StartJob()
+    {
+        IsRunning = true;
+        Jobs++;
+    }
+}
+
+/// <summary>A stove.</summary>
+public class CookingComponent : MachineComponent
+{
+    /// <summary>Starts cooking.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartCooking() => StartJob();
+}
+
+/// <summary>A brewing barrel.</summary>
+public class BrewComponent : MachineComponent
+{
+    /// <summary>The game hour (since the run began) the brew started.</summary>
+    public int StartHour { get; set; }
+
+    /// <summary>The hours a brew takes.</summary>
+    public int TotalHours { get; set; } = 8;
+
+    /// <summary>True while brewing.</summary>
+    public bool IsBrewing() => IsRunning;
+
+    /// <summary>Starts a brew now.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginBrew()
+    {
+        BattleLogicWorld world = BattleLogicWorld.IsInstanceCreated ? BattleLogicWorld.Instance : null;
+        StartHour = (int)((world?._GameTimeManager?.GetTotalSeconds() ?? 0L) / 3600L);
+        StartJob();
+    }
+}
+
+/// <summary>A dye vat.</summary>
+public class DyeComponent : MachineComponent
+{
+    /// <summary>Starts dyeing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Begin() => StartJob();
+}
+
+/// <summary>A shredder.</summary>
+public class ShredderComponent : MachineComponent
+{
+    /// <summary>Starts shredding.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginShred() => StartJob();
+}
+
+/// <summary>A compressor.</summary>
+public class CompressorComponent : MachineComponent
+{
+    /// <summary>Starts compressing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginCompress() => StartJob();
+}
+
+/// <summary>A workbench's job.</summary>
+public class ToolTableData : Il2CppObjectBase
+{
+    /// <summary>0 idle, 1 making, 2 done.</summary>
+    public int State { get; set; }
+}
+
+/// <summary>The workbenches' jobs.</summary>
+public class ToolTableManager : Il2CppObjectBase
+{
+    /// <summary>Jobs by bench id.</summary>
+    public Il2CppSystem.Collections.Generic.Dictionary<long, ToolTableData> ToolTableMap { get; set; } = new();
+}
