@@ -47,6 +47,12 @@ public class Agent : Il2CppObjectBase
 /// <summary>The character the player controls.</summary>
 public class LeadingRole : Agent
 {
+    /// <summary>A character, born with full needs and no buffs.</summary>
+    public LeadingRole()
+    {
+        AddAgentComponent(AttributeComponent.ForCharacter());
+        AddAgentComponent(new BuffComponent());
+    }
 }
 
 /// <summary>A piece of furniture.</summary>
@@ -116,17 +122,18 @@ public enum AttrName
     MaxPower,
 }
 
-/// <summary>An attribute's base value and its added bonus.</summary>
+/// <summary>An attribute's base value and its added bonus, stored whole: an int attribute as it is,
+/// a float attribute fixed-point at GameKey.Attr_ScalingRatio.</summary>
 public class AttrValue : Il2CppObjectBase
 {
     /// <summary>True for a float attribute, false for an int one.</summary>
     public bool IsSingle { get; set; }
 
-    /// <summary>The stored value: floats as they are, ints whole.</summary>
-    public float Base { get; set; }
+    /// <summary>The stored value.</summary>
+    public long Base { get; set; }
 
-    /// <summary>The bonus from buffs and gear.</summary>
-    public float Bonus { get; set; }
+    /// <summary>The stored bonus from buffs and gear.</summary>
+    public long Bonus { get; set; }
 }
 
 /// <summary>An agent's attributes.</summary>
@@ -138,16 +145,43 @@ public class AttributeComponent : AgentComponent
     /// <summary>True when the attribute holds a float.</summary>
     public bool IsSingle(AttrName name) => AttrDict.TryGetValue(name, out AttrValue value) && value.IsSingle;
 
-    /// <summary>The float attribute's total.</summary>
-    public float GetTotalValue_Float(AttrName name) => AttrDict.TryGetValue(name, out AttrValue value) ? value.Base + value.Bonus : 0f;
+    /// <summary>The attribute's total; a float attribute's stored value scaled back.</summary>
+    public float GetTotalValue_Float(AttrName name)
+        => AttrDict.TryGetValue(name, out AttrValue value) ? (value.Base + value.Bonus) / (value.IsSingle ? GameKey.Attr_ScalingRatio : 1f) : 0f;
 
-    /// <summary>The int attribute's total.</summary>
+    /// <summary>The attribute's total, whole.</summary>
     public int GetTotalValue_Int(AttrName name) => (int)GetTotalValue_Float(name);
+
+    /// <summary>Sets the attribute's base value: a float attribute (the needs) or an int one (the caps).</summary>
+    public void Set(AttrName name, float value, bool isSingle)
+        => AttrDict[name] = new AttrValue { IsSingle = isSingle, Base = (long)System.Math.Round(isSingle ? value * GameKey.Attr_ScalingRatio : value) };
+
+    /// <summary>A character's attributes: each need a float, full at its int cap of 100.</summary>
+    public static AttributeComponent ForCharacter()
+    {
+        AttributeComponent attributes = new();
+        foreach ((AttrName need, AttrName cap) in Needs)
+        {
+            attributes.Set(cap, 100f, false);
+            attributes.Set(need, 100f, true);
+        }
+        return attributes;
+    }
+
+    /// <summary>Each need and its cap.</summary>
+    public static readonly (AttrName Need, AttrName Cap)[] Needs =
+    {
+        (AttrName.HP, AttrName.MaxHP), (AttrName.Health, AttrName.MaxHealth), (AttrName.Satiety, AttrName.MaxSatiety),
+        (AttrName.Mood, AttrName.MaxMood), (AttrName.Power, AttrName.MaxPower),
+    };
 }
 
 /// <summary>A buff's configuration.</summary>
 public class Config_Buff : Il2CppObjectBase
 {
+    /// <summary>The buff's name.</summary>
+    public string Name { get; set; }
+
     /// <summary>The buff's kind: 1 is an illness.</summary>
     public int BuffType { get; set; }
 
@@ -170,4 +204,12 @@ public class BuffComponent : AgentComponent
 
     /// <summary>The buffs in effect.</summary>
     public Il2CppSystem.Collections.Generic.List<BuffArgs> GetEffectiveBuffList() => Buffs;
+
+    /// <summary>Puts the buff on the agent.</summary>
+    public BuffArgs AddBuff(Config_Buff config)
+    {
+        BuffArgs buff = new() { config = config };
+        Buffs.Add(buff);
+        return buff;
+    }
 }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate.Battle.Logic): the world's happenings:
- * emergencies and planned waves, trade drones, zombie waves, phone messages, power, crop
- * statistics and expeditions.
+ * emergencies and planned waves, trade drones, zombie waves and their damage, phone messages,
+ * power, crop statistics and expeditions. Plain state the host's commands change as the game would.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -31,17 +31,28 @@ public class DynamicEventManager : Il2CppObjectBase
     /// <summary>True while the emergency runs.</summary>
     public bool IsCrisisRunning(int eventId) => Running.Contains(eventId);
 
-    /// <summary>Starts an emergency; one already running is left as it is.</summary>
+    /// <summary>Starts an emergency; one already running is left as it is. A plan for it is used up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TriggerCrisisEvent(int eventId) => Running.Add(eventId);
+    public void TriggerCrisisEvent(int eventId)
+    {
+        Running.Add(eventId);
+        _CacheArgs_k__BackingField.Items.RemoveAll(args => args._EventId_k__BackingField == eventId);
+    }
 
     /// <summary>Ends an emergency.</summary>
     public void EndCrisisEvent(int eventId) => Running.Remove(eventId);
+
+    /// <summary>Plans the event to fire at the game hour.</summary>
+    public void Plan(int eventId, int triggerHour)
+        => _CacheArgs_k__BackingField.Add(new DynamicEventArgs { _EventId_k__BackingField = eventId, _TriggerHour_k__BackingField = triggerHour });
 }
 
 /// <summary>A trade drone's trip.</summary>
 public class DroneTripComponent : AgentComponent
 {
+    /// <summary>True once the drone is back at the house.</summary>
+    public bool IsHome { get; set; }
+
     /// <summary>True once the trip home has been settled.</summary>
     public bool ReturnSettled { get; set; }
 }
@@ -49,8 +60,26 @@ public class DroneTripComponent : AgentComponent
 /// <summary>Runs the trade drones.</summary>
 public class StrangerTradeActiveManager : Il2CppObjectBase
 {
+    /// <summary>Every trip sent out.</summary>
+    public List<DroneTripComponent> Trips { get; } = new();
+
     /// <summary>Times the drone models were restored after a load.</summary>
     public int Restores { get; private set; }
+
+    /// <summary>Sends a drone out on a trade trip.</summary>
+    public DroneTripComponent SendDrone()
+    {
+        DroneTripComponent trip = new Agent().AddAgentComponent(new DroneTripComponent());
+        Trips.Add(trip);
+        return trip;
+    }
+
+    /// <summary>The drone of the trip reaches the house and its trip is settled.</summary>
+    public void Land(DroneTripComponent trip)
+    {
+        trip.IsHome = true;
+        SettleDroneReturn(trip);
+    }
 
     /// <summary>Settles a trip that came home.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,9 +88,16 @@ public class StrangerTradeActiveManager : Il2CppObjectBase
         if (trip != null) trip.ReturnSettled = true;
     }
 
-    /// <summary>Puts the drone models back after a load.</summary>
+    /// <summary>Puts the drone models back after a load and settles the trips that came home meanwhile.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RestoreDroneModelState() => Restores++;
+    public void RestoreDroneModelState()
+    {
+        Restores++;
+        foreach (DroneTripComponent trip in Trips.ToArray())
+        {
+            if (trip.IsHome && !trip.ReturnSettled) SettleDroneReturn(trip);
+        }
+    }
 }
 
 /// <summary>Runs the zombie waves.</summary>
@@ -78,6 +114,27 @@ public class TowerWaveManager : Il2CppObjectBase
 
     /// <summary>True while a wave runs.</summary>
     public bool IsWaveActive() => IsWaveRunning;
+
+    /// <summary>Starts a wave; its damage tallies start from zero.</summary>
+    public void StartWave()
+    {
+        if (IsWaveRunning) return;
+        IsWaveRunning = true;
+        waveStructureDamage = 0;
+        waveDeviceDamage = 0;
+    }
+
+    /// <summary>Ends the wave; its tallies stay for the report.</summary>
+    public void EndWave() => IsWaveRunning = false;
+
+    /// <summary>Zombies hit the house (true) or a trap or device (false); false when no wave runs.</summary>
+    public bool Hit(bool isHouse, int damage)
+    {
+        if (!IsWaveRunning) return false;
+        if (isHouse) waveStructureDamage += damage;
+        else waveDeviceDamage += damage;
+        return true;
+    }
 }
 
 /// <summary>The phone's messages.</summary>
@@ -104,8 +161,11 @@ public class PhoneSMSManager : Il2CppObjectBase
 /// <summary>The house's power.</summary>
 public class PowerManager : Il2CppObjectBase
 {
+    /// <summary>The most power the house stores.</summary>
+    public const float Capacity = 100f;
+
     /// <summary>Power stored.</summary>
-    public float Stored { get; set; } = 100f;
+    public float Stored { get; set; } = Capacity;
 
     /// <summary>True when no power is left.</summary>
     public bool IsPowerOff() => Stored <= 0f;
@@ -114,10 +174,13 @@ public class PowerManager : Il2CppObjectBase
 /// <summary>Gathers statistics as things change.</summary>
 public class DataCollectionManager : Il2CppObjectBase
 {
+    /// <summary>The state of a ripe crop.</summary>
+    public const int RipeState = 2;
+
     /// <summary>Each plant's last state, by plant id.</summary>
     public Dictionary<long, int> PlantStates { get; } = new();
 
-    /// <summary>A plant changed state (2 is ripe).</summary>
+    /// <summary>A plant changed state (0 seed, 1 growing, 2 ripe).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlantStateChanged(long plantId, int plantState) => PlantStates[plantId] = plantState;
 }

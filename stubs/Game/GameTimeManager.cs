@@ -1,8 +1,11 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate.Battle.Logic): the world's clock and speed
  * control. Levels: 0 paused, 1 normal, 2 fast (ChapterSpeedUp1), 3 fastest (ChapterSpeedUp2),
- * 4 the slow gear. The global time scale lives in TimeManager.
+ * 4 the slow gear. The global time scale lives in TimeManager. The world moves the clock on each
+ * frame (Advance) and calls UpdateIdleSlowdown; a finished countdown brings the disaster a minute
+ * of running time later.
  */
+using System;
 using System.Runtime.CompilerServices;
 using GameCore.Scripts;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -12,8 +15,11 @@ namespace GameCore.HotUpdate.Battle.Logic;
 /// <summary>Why the game speeds time up for a while.</summary>
 public enum SpeedUpType
 {
-    Sleep = 0,
-    Holding = 1,
+    /// <summary>While the character holds a long action, such as sleep.</summary>
+    Holding = 0,
+
+    /// <summary>While the player holds the hold-to-speed-up key.</summary>
+    Boost = 1,
 }
 
 /// <summary>The world's clock and speed.</summary>
@@ -22,8 +28,17 @@ public class GameTimeManager : Il2CppObjectBase
     /// <summary>The slow gear's scale.</summary>
     public const float SlowScale = 0.5f;
 
+    /// <summary>The scale the slow gear drops to while the leading role is idle.</summary>
+    public const float IdleSlowScale = 0.3f;
+
+    /// <summary>Game seconds of running time between the countdown's end and the disaster.</summary>
+    public const int DisasterDelaySeconds = 60;
+
     private int _speedLevel = 1;
     private bool _isHoldBoostActive;
+    private bool _isIdleSlowed;
+    private double _fraction;
+    private double _sinceCountdownOver;
 
     /// <summary>True once the world's clock runs.</summary>
     public bool IsGameStart { get; set; }
@@ -86,7 +101,7 @@ public class GameTimeManager : Il2CppObjectBase
     public long GetTotalSeconds() => TotalSeconds;
 
     /// <summary>Lets one frame take a larger game step at a higher speed.</summary>
-    public void ApplyGmMaxDeltaTime(float speed) => MaxDeltaTime = 0.1f * System.Math.Max(1f, speed);
+    public void ApplyGmMaxDeltaTime(float speed) => MaxDeltaTime = 0.1f * Math.Max(1f, speed);
 
     /// <summary>Tells the countdown timers the scale changed.</summary>
     public void NotifyCountDownTimerScaleSync() => CountDownSyncs++;
@@ -101,21 +116,37 @@ public class GameTimeManager : Il2CppObjectBase
         _ => 1f,
     };
 
-    /// <summary>Switches to a speed level (0 to 4).</summary>
+    /// <summary>Switches to a speed level (0 to 4); this ends any temporary speed-up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeGameSpeed(int speed)
     {
         _speedLevel = speed is >= 0 and <= 4 ? speed : 1;
         IsSlowGearActive = _speedLevel == 4;
         TempSpeedUpBeforeScale = -1f;
+        _isHoldBoostActive = false;
+        _isIdleSlowed = false;
         SetScale(ScaleOf(_speedLevel));
     }
 
-    /// <summary>The game's idle slowdown: an idle leading role drops from a fast level to normal.</summary>
+    /// <summary>
+    /// The game's idle slowdown, run every frame: on the slow gear an idle leading role drops the
+    /// scale to IdleSlowScale, and being busy again brings the slow gear's scale back.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateIdleSlowdown()
     {
-        if (_speedLevel is 2 or 3 && !IsLeadingRoleBusy() && TempSpeedUpBeforeScale < 0f) ChangeGameSpeed(1);
+        if (!IsSlowGearActive || TempSpeedUpBeforeScale >= 0f) return;
+        bool isIdle = !IsLeadingRoleBusy();
+        if (isIdle && !_isIdleSlowed)
+        {
+            _isIdleSlowed = true;
+            SetScale(IdleSlowScale);
+        }
+        else if (!isIdle && _isIdleSlowed)
+        {
+            _isIdleSlowed = false;
+            SetScale(SlowScale);
+        }
     }
 
     /// <summary>Runs time at the fastest scale for a while, remembering the scale to go back to.</summary>
@@ -135,14 +166,36 @@ public class GameTimeManager : Il2CppObjectBase
         SetScale(before);
     }
 
-    /// <summary>The hold-to-speed-up key went down or up.</summary>
+    /// <summary>The hold-to-speed-up key went down or up; a paused game is not sped up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHoldSpeedBoost(bool held)
     {
-        if (held == _isHoldBoostActive) return;
+        if (held == _isHoldBoostActive || held && IsPausedScale()) return;
         _isHoldBoostActive = held;
-        if (held) StartTempSpeedUp(SpeedUpType.Holding, 0f);
+        if (held) StartTempSpeedUp(SpeedUpType.Boost, 0f);
         else StopTempSpeedUp();
+    }
+
+    /// <summary>
+    /// Moves the clock and its timer on by the given game seconds; a countdown that is over brings
+    /// the disaster (the day clock, after the disaster) once DisasterDelaySeconds have run.
+    /// </summary>
+    public void Advance(double gameSeconds)
+    {
+        _fraction += gameSeconds;
+        long whole = (long)Math.Floor(_fraction);
+        _fraction -= whole;
+        TotalSeconds += whole;
+        if (Timer is not CountDownTimer countdown) return;
+        if (!countdown.IsCompleted)
+        {
+            countdown.Elapsed = (int)Math.Min(countdown.Duration, countdown.Elapsed + whole);
+            return;
+        }
+        _sinceCountdownOver += gameSeconds;
+        if (_sinceCountdownOver < DisasterDelaySeconds) return;
+        Timer = new CountUpTimer();
+        WorldStateType = WorldStateType.Start;
     }
 
     private void SetScale(float scale)

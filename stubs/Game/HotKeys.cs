@@ -1,6 +1,9 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate.Battle.Logic): its key bindings and the
- * manager that reads the keyboard each frame.
+ * manager that reads the keyboard each frame. At home (after the disaster) the speed keys 1, 2, 3,
+ * ` (slow), 4 (pause) and the hold-to-speed-up key (LeftShift) work; camera follow (Space) works
+ * everywhere. No key works while a menu holds time, input is off, a text field has the keyboard
+ * or a key is being rebound.
  */
 using System.Runtime.CompilerServices;
 using GameCore.Scripts;
@@ -19,6 +22,7 @@ public enum HotKeyAction
     SpeedUp5to3,
     SpeedUp5to4,
     CenterCameraOnSelf,
+    HoldSpeedUp,
 }
 
 /// <summary>The kind of run being played.</summary>
@@ -38,12 +42,13 @@ public static class HotKeyBinding
     public static Il2CppSystem.Collections.Generic.Dictionary<HotKeyAction, KeyCode> NewDefaults()
     {
         var keys = new Il2CppSystem.Collections.Generic.Dictionary<HotKeyAction, KeyCode>();
-        keys[HotKeyAction.Pause] = KeyCode.Space;
         keys[HotKeyAction.SpeedUp5to1] = KeyCode.BackQuote;
         keys[HotKeyAction.SpeedUp5to2] = KeyCode.Alpha1;
         keys[HotKeyAction.SpeedUp5to3] = KeyCode.Alpha2;
         keys[HotKeyAction.SpeedUp5to4] = KeyCode.Alpha3;
-        keys[HotKeyAction.CenterCameraOnSelf] = KeyCode.F;
+        keys[HotKeyAction.Pause] = KeyCode.Alpha4;
+        keys[HotKeyAction.CenterCameraOnSelf] = KeyCode.Space;
+        keys[HotKeyAction.HoldSpeedUp] = KeyCode.LeftShift;
         return keys;
     }
 }
@@ -68,6 +73,8 @@ public class HotKeyManager : BaseSingleton<HotKeyManager>
 
     /// <summary>The action waiting for a new key while the player rebinds one, or none.</summary>
     public HotKeyAction? _listeningAction;
+
+    private bool _isBoostKeyDown;
 
     /// <summary>True while a Unity UI input field has the focus.</summary>
     public static bool IsUGUIInputFocused() => IsUGUIFocused;
@@ -98,11 +105,33 @@ public class HotKeyManager : BaseSingleton<HotKeyManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (_isInputDisabled || _isTextInputActive || IsUGUIFocused) return;
-        foreach (HotKeyAction action in System.Enum.GetValues<HotKeyAction>())
+        BattleLogicWorld world = BattleLogicWorld.IsInstanceCreated ? BattleLogicWorld.Instance : null;
+        GameTimeManager time = world?._GameTimeManager;
+        _isTimePaused = world?.IsPause == true;
+        if (time != null) _worldStateType = time.WorldStateType;
+        if (time == null || _isInputDisabled || _isTextInputActive || IsUGUIFocused || _isTimePaused || _listeningAction.HasValue) return;
+        bool isHome = _worldStateType == WorldStateType.Start;
+        if (Input.GetKeyDown(Bind(HotKeyAction.CenterCameraOnSelf))) Ran.Add(HotKeyAction.CenterCameraOnSelf);
+        if (!isHome) return;
+        foreach ((HotKeyAction action, int level) in SpeedKeys)
         {
-            KeyCode key = Bind(action);
-            if (action != HotKeyAction.None && key != KeyCode.None && Input.GetKeyDown(key)) Ran.Add(action);
+            if (!Input.GetKeyDown(Bind(action))) continue;
+            Ran.Add(action);
+            time.ChangeGameSpeed(level);
+            break;
         }
+        bool isBoostDown = Input.GetKey(Bind(HotKeyAction.HoldSpeedUp));
+        if (isBoostDown == _isBoostKeyDown) return;
+        _isBoostKeyDown = isBoostDown;
+        time.OnHoldSpeedBoost(isBoostDown);
     }
+
+    private static readonly (HotKeyAction Action, int Level)[] SpeedKeys =
+    {
+        (HotKeyAction.SpeedUp5to1, 4),
+        (HotKeyAction.SpeedUp5to2, 1),
+        (HotKeyAction.SpeedUp5to3, 2),
+        (HotKeyAction.SpeedUp5to4, 3),
+        (HotKeyAction.Pause, 0),
+    };
 }

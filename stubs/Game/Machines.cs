@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate.Battle.Logic): the machines that run jobs
- * (stove, barrel, dye vat, shredder, compressor) and the workbenches.
+ * (stove, barrel, dye vat, shredder, compressor) and the workbenches. A brew and a workbench job
+ * finish by the world's game clock.
  */
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -15,6 +16,10 @@ public class MachineComponent : AgentComponent
 
     /// <summary>Jobs started so far.</summary>
     public int Jobs { get; private set; }
+
+    /// <summary>The live world's game seconds since the run began, 0 without a world.</summary>
+    public static long Now()
+        => BattleLogicWorld.IsInstanceCreated ? BattleLogicWorld.Instance._GameTimeManager?.GetTotalSeconds() ?? 0L : 0L;
 
     /// <summary>Starts a job.</summary>
     protected void StartJob()
@@ -41,15 +46,18 @@ public class BrewComponent : MachineComponent
     /// <summary>The hours a brew takes.</summary>
     public int TotalHours { get; set; } = 8;
 
-    /// <summary>True while brewing.</summary>
-    public bool IsBrewing() => IsRunning;
+    /// <summary>True while brewing; the brew is done once the game clock reaches its last hour.</summary>
+    public bool IsBrewing()
+    {
+        if (IsRunning && Now() >= (StartHour + (long)TotalHours) * 3600L) IsRunning = false;
+        return IsRunning;
+    }
 
     /// <summary>Starts a brew now.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BeginBrew()
     {
-        BattleLogicWorld world = BattleLogicWorld.IsInstanceCreated ? BattleLogicWorld.Instance : null;
-        StartHour = (int)((world?._GameTimeManager?.GetTotalSeconds() ?? 0L) / 3600L);
+        StartHour = (int)(Now() / 3600L);
         StartJob();
     }
 }
@@ -81,8 +89,26 @@ public class CompressorComponent : MachineComponent
 /// <summary>A workbench's job.</summary>
 public class ToolTableData : Il2CppObjectBase
 {
-    /// <summary>0 idle, 1 making, 2 done.</summary>
-    public int State { get; set; }
+    /// <summary>The idle state.</summary>
+    public const int Idle = 0;
+
+    /// <summary>The making state.</summary>
+    public const int Making = 1;
+
+    /// <summary>The done state.</summary>
+    public const int Done = 2;
+
+    private int _state;
+
+    /// <summary>The game second (since the run began) the making ends.</summary>
+    public long DoneAt { get; set; }
+
+    /// <summary>0 idle, 1 making, 2 done; making turns done once the game clock reaches DoneAt.</summary>
+    public int State
+    {
+        get => _state == Making && MachineComponent.Now() >= DoneAt ? _state = Done : _state;
+        set => _state = value;
+    }
 }
 
 /// <summary>The workbenches' jobs.</summary>
@@ -90,4 +116,8 @@ public class ToolTableManager : Il2CppObjectBase
 {
     /// <summary>Jobs by bench id.</summary>
     public Il2CppSystem.Collections.Generic.Dictionary<long, ToolTableData> ToolTableMap { get; set; } = new();
+
+    /// <summary>Starts making at the bench for the given game seconds.</summary>
+    public ToolTableData StartMaking(long benchId, long seconds)
+        => ToolTableMap[benchId] = new ToolTableData { State = ToolTableData.Making, DoneAt = MachineComponent.Now() + seconds };
 }

@@ -24,15 +24,21 @@ public class FrozenTimer : ITimer
 /// <summary>A countdown, such as the one before the disaster.</summary>
 public class CountDownTimer : ITimer
 {
-    /// <summary>The clock time, in seconds, the countdown is counted from.</summary>
+    /// <summary>The time of day, in seconds, the countdown began at.</summary>
     public int StartTime;
 
-    /// <summary>Seconds left.</summary>
-    public int Left { get; set; }
+    /// <summary>The countdown's whole length in game seconds.</summary>
+    public int Duration { get; set; }
+
+    /// <summary>Game seconds run so far.</summary>
+    public int Elapsed { get; set; }
+
+    /// <summary>Game seconds left.</summary>
+    public int Left => Duration - Elapsed;
 
     /// <summary>True once no time is left.</summary>
-    public bool IsCompleted => Left <= 0;
+    public bool IsCompleted => Elapsed >= Duration;
 
-    /// <summary>The seconds left.</summary>
-    public int GetTime() => Left;
+    /// <summary>The seconds run so far, as every game timer reports its time.</summary>
+    public int GetTime() => Elapsed;
 }

@@ -1,9 +1,13 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate.ReduxUI): the UI system, the layer holding
  * the game's web view, and the screens (WebUI_* drawn in the web view, UI_* in Unity's UI). The
- * host opens and closes screens; the UI system answers which are open.
+ * host opens and closes screens; the UI system answers which are open. Every screen here is modal:
+ * opening one stops the world's time (BattleLogicWorld.OnPause), closing the last starts it again.
  */
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using GameCore.HotUpdate.Battle.Logic;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Vuplex.WebView;
@@ -24,18 +28,32 @@ public class ReduxUISystem : BaseSingleton<ReduxUISystem>
     /// <summary>The web view layer.</summary>
     public WebUILayer GetWebUILayer() => WebUILayer;
 
-    /// <summary>Opens the screen T.</summary>
-    public void Open<T>() where T : UIScreen
+    /// <summary>The names of the screens open now.</summary>
+    public IEnumerable<string> OpenNames => _open.Select(t => t.Managed.Name);
+
+    /// <summary>The screen type with the name (WebUI_/UI_ prefix optional, any case), or null.</summary>
+    public static Type ScreenType(string name) => typeof(UIScreen).Assembly.GetTypes()
+        .Where(t => t.IsSubclassOf(typeof(UIScreen)))
+        .FirstOrDefault(t => new[] { t.Name, t.Name.Replace("WebUI_", ""), t.Name.Replace("UI_", "") }
+            .Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>Opens the screen; the world's time stops while it is open.</summary>
+    public void Open(Type screen)
     {
-        Il2CppSystem.Type type = Il2CppType.Of<T>();
+        Il2CppSystem.Type type = TypeOf(screen);
         if (!_open.Contains(type)) _open.Add(type);
+        if (BattleLogicWorld.IsInstanceCreated) BattleLogicWorld.Instance.OnPause();
     }
 
-    /// <summary>Closes the screen T.</summary>
-    public void Close<T>() where T : UIScreen => _open.Remove(Il2CppType.Of<T>());
+    /// <summary>Closes the screen; closing the last one starts the world's time again.</summary>
+    public void Close(Type screen)
+    {
+        if (!_open.Remove(TypeOf(screen)) || _open.Count > 0) return;
+        if (BattleLogicWorld.IsInstanceCreated) BattleLogicWorld.Instance.OnResume();
+    }
 
-    /// <summary>Closes every screen.</summary>
-    public void CloseAll() => _open.Clear();
+    private static Il2CppSystem.Type TypeOf(Type screen)
+        => (Il2CppSystem.Type)typeof(Il2CppType).GetMethod(nameof(Il2CppType.Of)).MakeGenericMethod(screen).Invoke(null, null);
 }
 
 /// <summary>The UI layer that holds the game's web view.</summary>

@@ -1,9 +1,12 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate.Battle.Logic): the battle world that holds
  * every manager, its entrance, the global time scale and the game-wide tools, keys and counters.
+ * Entering a save builds a new world at the chosen stage; each frame the world runs its clock,
+ * orders and trip home by the running time, unless a menu has stopped it (IsPause).
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using GameCore.Scripts;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace GameCore.HotUpdate.Battle.Logic;
@@ -55,6 +58,59 @@ public class BattleLogicWorld : BaseSingleton<BattleLogicWorld>
 
     /// <summary>Starts the world's logic again.</summary>
     public void OnResume() => IsPause = false;
+
+    /// <summary>The time of day a loaded save starts at: 08:00 on day 1.</summary>
+    public const long StartSecond = 8 * 3600;
+
+    /// <summary>The length of the countdown before the disaster: three days.</summary>
+    public const int CountdownSeconds = 3 * 86400;
+
+    /// <summary>Game seconds the trip home from an expedition takes.</summary>
+    public const float TripHomeSeconds = 600f;
+
+    /// <summary>Game seconds left of the trip home, while one runs.</summary>
+    public float TripHomeLeft { get; private set; }
+
+    /// <summary>A new world at the stage, with its leading role; the live one from now on.</summary>
+    public static BattleLogicWorld Build(WorldStateType stage)
+    {
+        var world = new BattleLogicWorld();
+        GameTimeManager time = world._GameTimeManager;
+        time.WorldStateType = stage;
+        time.TotalSeconds = StartSecond;
+        if (stage == WorldStateType.Prologue) time.Timer = new CountDownTimer { StartTime = (int)StartSecond, Duration = CountdownSeconds };
+        var role = new LeadingRole();
+        role.AddAgentComponent(new AgentStateComponent());
+        world._AgentManager.LeadingRole = role;
+        world._ActionManager.Sources[role.InstanceId] = new ActionSource { Owner = role };
+        time.IsGameStart = true;
+        TimeManager.SetBattleTimeScale(time.BattleTimeScale);
+        Set(world);
+        return world;
+    }
+
+    /// <summary>The world's work for one frame of the given real seconds.</summary>
+    public void Tick(float realSeconds)
+    {
+        GameTimeManager time = _GameTimeManager;
+        time.UpdateIdleSlowdown();
+        float units = IsPause ? 0f : realSeconds * time.BattleTimeScale;
+        if (units <= 0f) return;
+        float seconds = units * Toolset.GameSecondsPerRealSecond;
+        time.Advance(seconds);
+        _ActionManager.Tick(this, units);
+        if (!_ExploreManager._hasEndProcessed || (TripHomeLeft -= seconds) > 0f) return;
+        _ExploreManager._hasEndProcessed = false;
+        time.WorldStateType = WorldStateType.Start;
+    }
+
+    /// <summary>The player ends the expedition: it is being finished, and the trip home starts.</summary>
+    public void EndExpedition()
+    {
+        if (_GameTimeManager.WorldStateType != WorldStateType.Expedition) return;
+        _ExploreManager._hasEndProcessed = true;
+        TripHomeLeft = TripHomeSeconds;
+    }
 }
 
 /// <summary>Loads a save or a new game into a world.</summary>
@@ -63,9 +119,16 @@ public class GameEntrance : BaseSingleton<GameEntrance>
     /// <summary>Saves entered so far.</summary>
     public int Entries { get; private set; }
 
-    /// <summary>Enters the chosen save.</summary>
+    /// <summary>The stage of the save the player chose.</summary>
+    public WorldStateType Chosen { get; set; } = WorldStateType.Start;
+
+    /// <summary>Enters the chosen save: builds its world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void EnterBattle() => Entries++;
+    public void EnterBattle()
+    {
+        Entries++;
+        BattleLogicWorld.Build(Chosen);
+    }
 }
 
 /// <summary>The global battle time scale.</summary>
@@ -74,8 +137,12 @@ public static class TimeManager
     /// <summary>The scale every battle system runs at.</summary>
     public static float BattleTimeScale { get; private set; } = 1f;
 
-    /// <summary>Sets the scale.</summary>
-    public static void SetBattleTimeScale(float scale) => BattleTimeScale = scale;
+    /// <summary>Sets the scale, which Unity's frame time follows.</summary>
+    public static void SetBattleTimeScale(float scale)
+    {
+        BattleTimeScale = scale;
+        UnityEngine.Time.timeScale = scale;
+    }
 }
 
 /// <summary>The game's helper functions.</summary>
@@ -113,6 +180,13 @@ public static class GameCounter
 /// <summary>The game's configuration tables.</summary>
 public class ConfigManager : BaseSingleton<ConfigManager>
 {
+    /// <summary>Loads the action table: work, and a sleep that may be cut short.</summary>
+    public ConfigManager()
+    {
+        Actions[ActionManager.WorkAction] = new Config_Action();
+        Actions[ActionManager.SleepAction] = new Config_Action { IsFast = true };
+    }
+
     /// <summary>Actions by id.</summary>
     public Dictionary<int, Config_Action> Actions { get; } = new();
 
