@@ -17,9 +17,6 @@ public enum SpeedUpType
 {
     /// <summary>While the character holds a long action, such as sleep.</summary>
     Holding = 0,
-
-    /// <summary>While the player holds the hold-to-speed-up key.</summary>
-    Boost = 1,
 }
 
 /// <summary>The world's clock and speed.</summary>
@@ -36,6 +33,7 @@ public class GameTimeManager : Il2CppObjectBase
 
     private int _speedLevel = 1;
     private bool _isHoldBoostActive;
+    private float _boostBeforeScale;
     private bool _isIdleSlowed;
     private double _fraction;
     private double _sinceCountdownOver;
@@ -166,14 +164,17 @@ public class GameTimeManager : Il2CppObjectBase
         SetScale(before);
     }
 
-    /// <summary>The hold-to-speed-up key went down or up; a paused game is not sped up.</summary>
+    /// <summary>
+    /// The hold-to-speed-up key went down or up: the fastest scale while held, then the scale before
+    /// it; a paused game is not sped up.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHoldSpeedBoost(bool held)
     {
         if (held == _isHoldBoostActive || held && IsPausedScale()) return;
         _isHoldBoostActive = held;
-        if (held) StartTempSpeedUp(SpeedUpType.Boost, 0f);
-        else StopTempSpeedUp();
+        if (held) _boostBeforeScale = BattleTimeScale;
+        SetScale(held ? ChapterSpeedUp2 : _boostBeforeScale);
     }
 
     /// <summary>

@@ -24,8 +24,8 @@ internal static class AlertCommands
     {
         if (words.Length == 0 || !Commands.Split(' ').Contains(words[0]) || words[0] == "load" && Arg(words, 1) != "drones") return false;
         BattleLogicWorld world = session.World;
-        string said = world == null ? "no world: enter a save first" : Carry(world, words) ?? "usage: " + Usage(words[0]);
-        session.Say(said);
+        string done = world == null ? null : Carry(world, words);
+        session.Say(done != null ? "[game] " + done : world == null ? "[host] no world yet: enter a save first" : "[host] usage: " + Usage(words[0]));
         return true;
     }
 

@@ -44,6 +44,9 @@ public sealed class Session
           wheel <notches>                   turn the mouse wheel over the speed buttons
           typing on|off, rebind on|off      a text field has the keyboard / a key is being rebound
           lang zh|en                        the game's language
+          wave on|off, damage house|trap, emergency, drone, load drones, crop, need <name> <percent>,
+          sick, message [trade], power off|on, plan wave <hour>, lure <seconds>, craft [minutes],
+          machine stove|brew|dye|shredder|compressor, brew <hours>     what happens around the house
           quit
         """;
 
