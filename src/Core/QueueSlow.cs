@@ -47,15 +47,16 @@ public abstract record QueueSlow
 				: new(new Watching(0f), null, slowed.Before);
 
 	/// <summary>
-	/// Negative gears count as 0, so Triple in gear 2 ranks 5, above Double at 2 and any
-	/// unlisted level at 1.
+	/// Negative gears count as 0, so Triple in gear 2 ranks 6, above Double at 3, any unlisted
+	/// level (Normal) at 2 and Slow at 1.
 	/// </summary>
 	static int Rank(GameSpeed speed) => speed.Level switch
 	{
 		PauseToggle.Paused => 0,
-		PauseToggle.Double => 2,
-		PauseToggle.Triple => 3 + Max(speed.Gear, 0),
-		_                  => 1,
+		PauseToggle.Slow   => 1,
+		PauseToggle.Double => 3,
+		PauseToggle.Triple => 4 + Max(speed.Gear, 0),
+		_                  => 2,
 	};
 
 	static QueueSlowStep Stay(QueueSlow state) => new(state, null, null);

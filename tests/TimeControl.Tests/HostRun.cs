@@ -1,10 +1,10 @@
 /*
- * Plays a session of the stand-in host in this process, in a fresh load of the host, the plug-in
- * and the stand-ins, so each session starts the plug-in afresh as a game start would. Harmony is
- * shared from the test's own load, as the game shares it between plug-ins.
+ * Plays a session of the stand-in host as a player would: the host program is started on a folder
+ * of its own, gets the commands on its standard input and prints what it saw. Each session runs
+ * in a process of its own, so the plug-in starts afresh as at a game start; in one process, Harmony
+ * resolves the patches of a second load of the plug-in to the first one's.
  */
-using System.Reflection;
-using System.Runtime.Loader;
+using System.Diagnostics;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -29,40 +29,32 @@ internal sealed record Played(string Output, string Folder)
 internal static class HostRun
 {
     /// <summary>
-    /// Writes the settings file when given, then starts the host on a new folder and plays the
-    /// commands, one a line.
+    /// Writes the settings file when given, then starts the host on the folder (a new one when
+    /// none is given) and plays the commands, one a line.
     /// </summary>
-    public static Played Play(string commands, string settings = null, bool isToolkitInstalled = false)
+    public static Played Play(string commands, string settings = null, bool isToolkitInstalled = false, string folder = null)
     {
-        string folder = Directory.CreateTempSubdirectory("time-control-").FullName;
+        folder ??= Directory.CreateTempSubdirectory("time-control-").FullName;
         if (settings != null)
         {
             Directory.CreateDirectory(Path.Combine(folder, "config"));
             File.WriteAllText(Path.Combine(folder, "config", "com.dev.lorrinex.timecontrol.cfg"), settings);
         }
 
-        var load = new FreshLoad(AppContext.BaseDirectory);
-        Assembly host = load.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-        try
+        var start = new ProcessStartInfo("dotnet")
         {
-            object output = host.GetType("Host.Driver")!.GetMethod("Play")!.Invoke(null, [folder, isToolkitInstalled, commands]);
-            return new Played((string)output, folder);
-        }
-        catch (TargetInvocationException e)
-        {
-            throw e.InnerException!;
-        }
-    }
-
-    /// <summary>Loads the host's own assemblies anew; Harmony and its parts come from the test's load.</summary>
-    private sealed class FreshLoad(string folder) : AssemblyLoadContext
-    {
-        protected override Assembly Load(AssemblyName name)
-        {
-            if (name.Name is "0Harmony" || name.Name!.StartsWith("MonoMod") || name.Name.StartsWith("Mono.Cecil"))
-                return null;
-            string path = Path.Combine(folder, name.Name + ".dll");
-            return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
-        }
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), folder }.Concat(isToolkitInstalled ? ["--toolkit"] : []))
+            start.ArgumentList.Add(arg);
+        using Process host = Process.Start(start)!;
+        Task<string> errors = host.StandardError.ReadToEndAsync();
+        Task<string> output = host.StandardOutput.ReadToEndAsync();
+        host.StandardInput.Write(commands);
+        host.StandardInput.Close();
+        host.WaitForExit();
+        return new Played(output.Result + errors.Result, folder);
     }
 }
