@@ -12,7 +12,7 @@ public readonly record struct AlertSettings(bool IsWaveOn, bool IsEmergencyOn,
                                             bool IsDangerWhileHoldingOn = true)
 {
     public static readonly AlertSet Danger = AlertSet.Of(
-        Alert.Wave, Alert.Emergency, Alert.HouseHit, Alert.TrapHit, Alert.LowHealth);
+        Alert.Wave, Alert.Emergency, Alert.HouseHit, Alert.TrapHit, Alert.LowVitality);
 
     /// <summary>
     /// Ignores IsDangerWhileHoldingOn.

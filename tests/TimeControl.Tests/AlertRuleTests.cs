@@ -91,7 +91,8 @@ public class AlertRuleTests
     {
         var settings = new AlertSettings(false, false, false, false);
 
-        True(settings.PausesWhileHolding(LowHealth));
+        True(settings.PausesWhileHolding(LowVitality));
+        False(settings.PausesWhileHolding(LowHealth));
         True(settings.PausesWhileHolding(TrapHit));
         False(settings.PausesWhileHolding(DroneArrival));
         False((settings with { IsDangerWhileHoldingOn = false }).PausesWhileHolding(Wave));
@@ -120,14 +121,14 @@ public class AlertRuleTests
     public void LowNeedHysteresis()
     {
         var memory = AlertMemory.Next(AlertMemory.Start, Read(), 20).Memory;
-        var raised = new[] { 0.2f, 0.25f, 0.26f, 0.2f }.Select(level =>
+        var raised = new[] { 0.2f, 0.25f, 0.2f, 0.26f, 0.2f }.Select(level =>
         {
             var step = AlertMemory.Next(memory, Read(satiety: level), 20);
             memory = step.Memory;
             return step.Raised.Has(LowSatiety);
         }).ToArray();
 
-        Equal(new[] { true, false, false, true }, raised);
+        Equal(new[] { true, false, false, false, true }, raised);
         True(Raised(Read(satiety: null), Read(satiety: 0.1f)).IsEmpty);
     }
 

@@ -170,6 +170,7 @@ public class PageRuleTests
     [InlineData("", "Slow", true)]
     [InlineData("", "Slow 2x", false)]
     [InlineData("", "Slow x", true)]
+    [InlineData("", "Slow2x", true)]
     public void ClockLabelIsShown(string label, string pageText, bool isShown) => Equal(isShown, PageClock.IsShown(label, pageText));
 
     [Fact]

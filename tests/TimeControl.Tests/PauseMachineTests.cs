@@ -101,7 +101,7 @@ public class PauseMachineTests
         Equal(new AwayStep(background, false, null), Away(InMenu, Background, paused: true));
         Equal(new AwayStep(Released, false, Fast), Away(InMenu, Menu, paused: true, order: true, job: true));
         Equal(new AwayStep(new AwayPause.RunningOrder(0f), false, Fast), Away(InMenu, Menu, paused: true, order: true));
-        Equal(new AwayStep(background, false, null), Away(background, Background, paused: true, order: true));
+        Equal(new AwayStep(background, false, null), Away(background, Background, paused: true, order: true, job: true));
     }
 
     [Fact]
@@ -179,7 +179,7 @@ public class PauseMachineTests
         Equal(new FreezeStep(games, false), MenuFreeze.Next(games, new(true, true, false, 0.1f)));
         Equal(new FreezeStep(MenuFreeze.Start, true), MenuFreeze.Next(new MenuFreeze.New(0.5f), new(true, true, false, 0.1f)));
         Equal(new FreezeStep(new MenuFreeze.New(0f), false), MenuFreeze.Next(MenuFreeze.Start, new(true, true, true, 0.1f)));
-        Equal(new FreezeStep(new MenuFreeze.New(0.5f), false), MenuFreeze.Next(new MenuFreeze.New(0.25f), new(true, false, false, 0.25f)));
+        Equal(new FreezeStep(new MenuFreeze.New(1f), false), MenuFreeze.Next(new MenuFreeze.New(0.5f), new(true, false, false, 0.5f)));
         Equal(new FreezeStep(games, false), MenuFreeze.Next(new MenuFreeze.New(0.6f), new(true, false, false, 0.5f)));
     }
 
