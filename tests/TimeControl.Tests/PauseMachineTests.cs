@@ -222,7 +222,7 @@ public class PauseMachineTests
         Equal(Settling, Queue(QueueSlow.Start, Fast, Normal, busy: true).State);
         True(QueueSlow.IsFaster(new GameSpeed(3, 2), new GameSpeed(3, 0)));
         False(QueueSlow.IsFaster(Slow, Normal));
-        False(QueueSlow.IsFaster(new GameSpeed(0, 0), Slow));
+        True(QueueSlow.IsFaster(Normal, new GameSpeed(0, 0)));
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public class SpeedRuleTests
     [Theory]
     [InlineData(-1, 3, SlowPress.FromSlowSpeed, 0)]
     [InlineData(2, 3, SlowPress.FromSlowSpeed, -1)]
-    [InlineData(5, 3, SlowPress.FromSlowSpeed, 0)]
+    [InlineData(3, 3, SlowPress.FromSlowSpeed, 0)]
     [InlineData(1, 3, SlowPress.FromPause, 1)]
     [InlineData(-4, 3, SlowPress.FromPause, -1)]
     [InlineData(1, 3, SlowPress.FromOtherSpeed, -1)]
