@@ -5,6 +5,7 @@
  * resolves the patches of a second load of the plug-in to the first one's.
  */
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -28,6 +29,14 @@ internal sealed record Played(string Output, string Folder)
 
 internal static class HostRun
 {
+    /// <summary>Plays the commands, separated by "; ", with the settings file given.</summary>
+    public static Played Run(string commands, string settings = null, bool isToolkitInstalled = false) =>
+        Play(commands.Replace("; ", "\n"), settings, isToolkitInstalled);
+
+    /// <summary>Every value `status` printed for the field, in order.</summary>
+    public static string[] Seen(Played p, string field) =>
+        Regex.Matches(p.Output, $"^{field}: (.*)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value.TrimEnd('\r')).ToArray();
+
     /// <summary>
     /// Writes the settings file when given, then starts the host on the folder (a new one when
     /// none is given) and plays the commands, one a line.

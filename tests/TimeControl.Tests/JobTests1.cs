@@ -7,6 +7,7 @@
  */
 using System.Text.RegularExpressions;
 using Xunit;
+using static TimeControl.Tests.HostRun;
 
 namespace TimeControl.Tests;
 
@@ -282,14 +283,6 @@ public class JobTests1
         Assert.Contains("expedition: being finished while paused, resumed at speed level 1", p.Log);
         Assert.Contains("expedition: pause ignored until the trip home finishes", p.Log);
     }
-
-    /// <summary>Plays the commands, separated by "; ", with the settings file given.</summary>
-    private static Played Run(string commands, string settings = null, bool isToolkitInstalled = false) =>
-        HostRun.Play(commands.Replace("; ", "\n"), settings, isToolkitInstalled);
-
-    /// <summary>Every value `status` printed for the field, in order.</summary>
-    private static string[] Seen(Played p, string field) =>
-        Regex.Matches(p.Output, $"^{field}: (.*)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value.TrimEnd('\r')).ToArray();
 
     /// <summary>A 64-byte line of an old log.</summary>
     private static string OldLine(int i) => $"old line {i:00000} ".PadRight(63, 'x') + "\n";

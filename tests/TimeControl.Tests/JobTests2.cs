@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using GameCore.HotUpdate.ReduxUI;
 using Vuplex.WebView;
 using Xunit;
+using static TimeControl.Tests.HostRun;
 
 namespace TimeControl.Tests;
 
@@ -299,14 +300,6 @@ public class JobTests2
         Assert.Contains("under 3 h so Vim and Vigor held back", early.Log);
         Assert.Equal("Vim and Vigor", Seen(late, "buffs").Single());
     }
-
-    /// <summary>Plays the commands, separated by "; ", with the settings file given.</summary>
-    private static Played Run(string commands, string settings = null, bool isToolkitInstalled = false) =>
-        HostRun.Play(commands.Replace("; ", "\n"), settings, isToolkitInstalled);
-
-    /// <summary>Every value `status` printed for the field, in order.</summary>
-    private static string[] Seen(Played p, string field) =>
-        Regex.Matches(p.Output, $"^{field}: (.*)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value.TrimEnd('\r')).ToArray();
 
     /// <summary>
     /// Plays a session in this process (the only one here: every other session runs in a process of its own), with
