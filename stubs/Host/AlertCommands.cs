@@ -1,5 +1,5 @@
 /*
- * The host's commands for what happens around the house: waves, damage, emergencies, drones, crops,
+ * The stand-in host's commands for what happens around the house: waves, damage, emergencies, drones, crops,
  * needs, illness, messages, power, planned waves, lures, crafts, machines and brewing. Each changes
  * the live world the way the game would and says what it did.
  */

@@ -1,5 +1,5 @@
 /*
- * The host's entry point: Program.Main reads commands from standard input (dotnet run --project
+ * The stand-in host's entry point: Program.Main reads commands from standard input (dotnet run --project
  * stubs/Host -- [FOLDER] [--toolkit]).
  */
 namespace Host;

@@ -1,5 +1,5 @@
 /*
- * The host: plays BepInEx (loads the plug-in from its folder, prints the log), Unity (a frame loop
+ * The stand-in host: plays BepInEx (loads the plug-in from its folder, prints the log), Unity (a frame loop
  * with a fixed real-time step, the keyboard, the window's focus) and the game's player (enters
  * saves, gives orders, opens menus, clicks the page), one command at a time.
  */
