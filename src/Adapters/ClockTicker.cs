@@ -1768,8 +1768,8 @@ public sealed class ClockTicker : MonoBehaviour
     }
 
     /// <summary>
-    /// An alarm that comes due while paused is logged and left. Otherwise it pauses the game, and
-    /// play resumes the last running level.
+    /// An alarm that comes due while paused is logged and left. Otherwise the current speed is
+    /// stored as the resume speed before pausing, so play brings it back.
     /// </summary>
     [HideFromIl2Cpp]
     private void UpdateAlarm(GameTimeManager time, GameTimer timer, ClockReading? reading, bool canRing)
@@ -1787,7 +1787,9 @@ public sealed class ClockTicker : MonoBehaviour
             return;
         }
 
+        GameSpeed running = SpeedPatches.CurrentSpeed(time, false);
         SpeedPatches.ChangeSpeed(time, 0);
+        SpeedPatches.SetResumeSpeed(running);
         LogFileOnly?.Invoke(
             $"alarm: {Describe(ring)} rang, paused the game; play or the pause key resumes speed level {SpeedPatches.LastRunningLevel}");
     }

@@ -21,8 +21,8 @@ internal static partial class SpeedPatches
             return false;
         }
 
-        // A nullable value is laid out with its has-value flag first, so the first byte of the
-        // copied field tells whether an action is being listened for.
+        // A nullable value is laid out as its value, then its has-value flag, so the byte after
+        // the action tells whether an action is being listened for.
         uint align = 0;
         byte[] value = new byte[IL2CPP.il2cpp_class_value_size(_listeningActionClass, ref align)];
         fixed (byte* buffer = value)
@@ -30,6 +30,6 @@ internal static partial class SpeedPatches
             IL2CPP.il2cpp_field_get_value(keys.Pointer, _listeningActionField, buffer);
         }
 
-        return value.Length > 0 && value[0] != 0;
+        return value.Length > sizeof(HotKeyAction) && value[sizeof(HotKeyAction)] != 0;
     }
 }

@@ -303,10 +303,12 @@ internal static partial class SpeedPatches
     /// only asking for a level.
     public static void ChangeSpeed(GameTimeManager time, GameSpeed speed)
     {
-        // HoldChosenFastSpeed reads _forcedFastGear during the change below and uses it instead of
-        // stepping the gear. The finally block clears it, even if the change throws, so later
-        // presses step normally.
+        // HoldChosenFastSpeed and HoldChosenSlowSpeed read _forcedFastGear and _forcedSlowIndex
+        // during the change below and use them instead of stepping, so the slow speed in use
+        // stays. The finally block clears both, even if the change throws, so later presses step
+        // normally.
         _forcedFastGear = speed.Gear;
+        _forcedSlowIndex = _slowIndex;
         try
         {
             ChangeSpeed(time, speed.Level);
@@ -314,6 +316,7 @@ internal static partial class SpeedPatches
         finally
         {
             _forcedFastGear = null;
+            _forcedSlowIndex = null;
         }
     }
 

@@ -46,8 +46,8 @@ public static class IL2CPP
     }
 
     /// <summary>
-    /// The size of a value of the class: a wrapped nullable is its has-value flag, padded to
-    /// four bytes, then its value.
+    /// The size of a value of the class: a wrapped nullable is its value, then its has-value
+    /// flag, padded to four bytes.
     /// </summary>
     public static uint il2cpp_class_value_size(nint klass, ref uint align)
     {
@@ -64,7 +64,7 @@ public static class IL2CPP
 
     /// <summary>
     /// Copies the field behind a handle from GetIl2CppField, of the object at the pointer, into
-    /// the buffer: a nullable as its has-value byte then, at offset four, its value.
+    /// the buffer: a nullable as its value then, right after it, its has-value byte.
     /// </summary>
     public static unsafe void il2cpp_field_get_value(nint obj, nint field, void* value)
     {
@@ -76,14 +76,8 @@ public static class IL2CPP
 
         object boxed = info.GetValue(Il2CppObjectBase.Find(obj));
         byte* bytes = (byte*)value;
-        bool isNullable = Nullable.GetUnderlyingType(info.FieldType) != null;
-        if (isNullable)
-        {
-            bytes[0] = (byte)(boxed == null ? 0 : 1);
-            bytes += 4;
-        }
-
         if (boxed != null) *(int*)bytes = Convert.ToInt32(boxed);
+        if (Nullable.GetUnderlyingType(info.FieldType) != null) bytes[sizeof(int)] = (byte)(boxed == null ? 0 : 1);
     }
 }
 
