@@ -12,12 +12,11 @@ namespace BepInEx;
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
 public sealed class BepInPlugin : Attribute
 {
-    /// <summary>Describes the plug-in.</summary>
+    /// <summary>Describes the plug-in; the version is not kept.</summary>
     public BepInPlugin(string GUID, string Name, string Version)
     {
         this.GUID = GUID;
         this.Name = Name;
-        this.Version = Version;
     }
 
     /// <summary>The plug-in's unique id.</summary>
@@ -25,9 +24,6 @@ public sealed class BepInPlugin : Attribute
 
     /// <summary>The plug-in's display name, also the name of its log source.</summary>
     public string Name { get; }
-
-    /// <summary>The plug-in's version.</summary>
-    public string Version { get; }
 }
 
 /// <summary>Declares another plug-in this one needs or can use.</summary>
@@ -45,18 +41,14 @@ public sealed class BepInDependency : Attribute
         SoftDependency = 2,
     }
 
-    /// <summary>Names the other plug-in and the kind of need.</summary>
+    /// <summary>Names the other plug-in and the kind of need; the kind is not kept.</summary>
     public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
     {
         this.DependencyGUID = DependencyGUID;
-        this.Flags = Flags;
     }
 
     /// <summary>The other plug-in's id.</summary>
     public string DependencyGUID { get; }
-
-    /// <summary>The kind of need.</summary>
-    public DependencyFlags Flags { get; }
 }
 
 /// <summary>A plug-in the chainloader has loaded.</summary>

@@ -10,8 +10,6 @@ namespace GameCore.HotUpdate.Battle.Logic;
 /// <summary>A part of an agent.</summary>
 public class AgentComponent : Il2CppObjectBase
 {
-    /// <summary>The agent it belongs to.</summary>
-    public Agent Owner { get; internal set; }
 }
 
 /// <summary>Anything in the world with components: a character or a piece of furniture.</summary>
@@ -38,7 +36,6 @@ public class Agent : Il2CppObjectBase
     /// <summary>Gives the agent a component.</summary>
     public T AddAgentComponent<T>(T component) where T : AgentComponent
     {
-        component.Owner = this;
         Components.Add(component);
         return component;
     }
@@ -122,8 +119,8 @@ public enum AttrName
     MaxPower,
 }
 
-/// <summary>An attribute's base value and its added bonus, stored whole: an int attribute as it is,
-/// a float attribute fixed-point at GameKey.Attr_ScalingRatio.</summary>
+/// <summary>An attribute's value, stored whole: an int attribute as it is, a float attribute
+/// fixed-point at GameKey.Attr_ScalingRatio.</summary>
 public class AttrValue : Il2CppObjectBase
 {
     /// <summary>True for a float attribute, false for an int one.</summary>
@@ -131,9 +128,6 @@ public class AttrValue : Il2CppObjectBase
 
     /// <summary>The stored value.</summary>
     public long Base { get; set; }
-
-    /// <summary>The stored bonus from buffs and gear.</summary>
-    public long Bonus { get; set; }
 }
 
 /// <summary>An agent's attributes.</summary>
@@ -147,7 +141,7 @@ public class AttributeComponent : AgentComponent
 
     /// <summary>The attribute's total; a float attribute's stored value scaled back.</summary>
     public float GetTotalValue_Float(AttrName name)
-        => AttrDict.TryGetValue(name, out AttrValue value) ? (value.Base + value.Bonus) / (value.IsSingle ? GameKey.Attr_ScalingRatio : 1f) : 0f;
+        => AttrDict.TryGetValue(name, out AttrValue value) ? value.Base / (value.IsSingle ? GameKey.Attr_ScalingRatio : 1f) : 0f;
 
     /// <summary>The attribute's total, whole.</summary>
     public int GetTotalValue_Int(AttrName name) => (int)GetTotalValue_Float(name);

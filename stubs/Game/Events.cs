@@ -39,9 +39,6 @@ public class DynamicEventManager : Il2CppObjectBase
         _CacheArgs_k__BackingField.Items.RemoveAll(args => args._EventId_k__BackingField == eventId);
     }
 
-    /// <summary>Ends an emergency.</summary>
-    public void EndCrisisEvent(int eventId) => Running.Remove(eventId);
-
     /// <summary>Plans the event to fire at the game hour.</summary>
     public void Plan(int eventId, int triggerHour)
         => _CacheArgs_k__BackingField.Add(new DynamicEventArgs { _EventId_k__BackingField = eventId, _TriggerHour_k__BackingField = triggerHour });
@@ -62,9 +59,6 @@ public class StrangerTradeActiveManager : Il2CppObjectBase
 {
     /// <summary>Every trip sent out.</summary>
     public List<DroneTripComponent> Trips { get; } = new();
-
-    /// <summary>Times the drone models were restored after a load.</summary>
-    public int Restores { get; private set; }
 
     /// <summary>Sends a drone out on a trade trip.</summary>
     public DroneTripComponent SendDrone()
@@ -92,7 +86,6 @@ public class StrangerTradeActiveManager : Il2CppObjectBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RestoreDroneModelState()
     {
-        Restores++;
         foreach (DroneTripComponent trip in Trips.ToArray())
         {
             if (trip.IsHome && !trip.ReturnSettled) SettleDroneReturn(trip);
@@ -171,18 +164,17 @@ public class PowerManager : Il2CppObjectBase
     public bool IsPowerOff() => Stored <= 0f;
 }
 
-/// <summary>Gathers statistics as things change.</summary>
+/// <summary>Gathers statistics as things change; the stand-in keeps none.</summary>
 public class DataCollectionManager : Il2CppObjectBase
 {
     /// <summary>The state of a ripe crop.</summary>
     public const int RipeState = 2;
 
-    /// <summary>Each plant's last state, by plant id.</summary>
-    public Dictionary<long, int> PlantStates { get; } = new();
-
     /// <summary>A plant changed state (0 seed, 1 growing, 2 ripe).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnPlantStateChanged(long plantId, int plantState) => PlantStates[plantId] = plantState;
+    public void OnPlantStateChanged(long plantId, int plantState)
+    {
+    }
 }
 
 /// <summary>Runs expeditions.</summary>

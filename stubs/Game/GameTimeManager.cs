@@ -65,12 +65,6 @@ public class GameTimeManager : Il2CppObjectBase
     /// <summary>Game seconds since the run began.</summary>
     public long TotalSeconds { get; set; }
 
-    /// <summary>The largest game step one frame may take, as last set for a speed.</summary>
-    public float MaxDeltaTime { get; private set; } = 0.1f;
-
-    /// <summary>Times the countdown timers were told of a new scale.</summary>
-    public int CountDownSyncs { get; private set; }
-
     /// <summary>The speed level, 0 to 4.</summary>
     public int GetSpeedLevel() => _speedLevel;
 
@@ -98,11 +92,15 @@ public class GameTimeManager : Il2CppObjectBase
     /// <summary>Game seconds since the run began.</summary>
     public long GetTotalSeconds() => TotalSeconds;
 
-    /// <summary>Lets one frame take a larger game step at a higher speed.</summary>
-    public void ApplyGmMaxDeltaTime(float speed) => MaxDeltaTime = 0.1f * Math.Max(1f, speed);
+    /// <summary>Lets one frame take a larger game step at a higher speed; the stand-in's frames need no limit.</summary>
+    public void ApplyGmMaxDeltaTime(float speed)
+    {
+    }
 
-    /// <summary>Tells the countdown timers the scale changed.</summary>
-    public void NotifyCountDownTimerScaleSync() => CountDownSyncs++;
+    /// <summary>Tells the countdown timers the scale changed; the stand-in's countdown runs on the clock's game seconds.</summary>
+    public void NotifyCountDownTimerScaleSync()
+    {
+    }
 
     /// <summary>The scale of a speed level.</summary>
     public float ScaleOf(int level) => level switch
@@ -166,12 +164,12 @@ public class GameTimeManager : Il2CppObjectBase
 
     /// <summary>
     /// The hold-to-speed-up key went down or up: the fastest scale while held, then the scale before
-    /// it; a paused game is not sped up.
+    /// it; a paused game, or one already at the fastest scale or faster, is not sped up.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHoldSpeedBoost(bool held)
     {
-        if (held == _isHoldBoostActive || held && IsPausedScale()) return;
+        if (held == _isHoldBoostActive || held && (IsPausedScale() || BattleTimeScale >= ChapterSpeedUp2)) return;
         _isHoldBoostActive = held;
         if (held) _boostBeforeScale = BattleTimeScale;
         SetScale(held ? ChapterSpeedUp2 : _boostBeforeScale);

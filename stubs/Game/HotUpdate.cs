@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's own code (GameCore.HotUpdate): the singleton base its managers share and
- * the settings manager. The host program sets and clears the singletons as a world comes and goes.
+ * the settings manager. The host program sets the singletons, and entering a save sets a new world.
  */
 using Il2CppInterop.Runtime.InteropTypes;
 
@@ -19,9 +19,6 @@ public class BaseSingleton<T> : Il2CppObjectBase where T : class
 
     /// <summary>Makes the given object the live instance.</summary>
     public static void Set(T instance) => _instance = instance;
-
-    /// <summary>Drops the live instance.</summary>
-    public static void Clear() => _instance = null;
 }
 
 /// <summary>The game's player settings.</summary>

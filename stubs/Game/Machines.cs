@@ -14,9 +14,6 @@ public class MachineComponent : AgentComponent
     /// <summary>True while a job runs.</summary>
     public bool IsRunning { get; set; }
 
-    /// <summary>Jobs started so far.</summary>
-    public int Jobs { get; private set; }
-
     /// <summary>The live world's game seconds since the run began, 0 without a world.</summary>
     public static long Now()
         => BattleLogicWorld.IsInstanceCreated ? BattleLogicWorld.Instance._GameTimeManager?.GetTotalSeconds() ?? 0L : 0L;
@@ -25,7 +22,6 @@ public class MachineComponent : AgentComponent
     protected void StartJob()
     {
         IsRunning = true;
-        Jobs++;
     }
 }
 
@@ -89,9 +85,6 @@ public class CompressorComponent : MachineComponent
 /// <summary>A workbench's job.</summary>
 public class ToolTableData : Il2CppObjectBase
 {
-    /// <summary>The idle state.</summary>
-    public const int Idle = 0;
-
     /// <summary>The making state.</summary>
     public const int Making = 1;
 

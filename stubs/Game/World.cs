@@ -116,9 +116,6 @@ public class BattleLogicWorld : BaseSingleton<BattleLogicWorld>
 /// <summary>Loads a save or a new game into a world.</summary>
 public class GameEntrance : BaseSingleton<GameEntrance>
 {
-    /// <summary>Saves entered so far.</summary>
-    public int Entries { get; private set; }
-
     /// <summary>The stage of the save the player chose.</summary>
     public WorldStateType Chosen { get; set; } = WorldStateType.Start;
 
@@ -126,7 +123,6 @@ public class GameEntrance : BaseSingleton<GameEntrance>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnterBattle()
     {
-        Entries++;
         BattleLogicWorld.Build(Chosen);
     }
 }
@@ -134,13 +130,9 @@ public class GameEntrance : BaseSingleton<GameEntrance>
 /// <summary>The global battle time scale.</summary>
 public static class TimeManager
 {
-    /// <summary>The scale every battle system runs at.</summary>
-    public static float BattleTimeScale { get; private set; } = 1f;
-
-    /// <summary>Sets the scale, which Unity's frame time follows.</summary>
+    /// <summary>Sets the scale every battle system runs at, which Unity's frame time follows.</summary>
     public static void SetBattleTimeScale(float scale)
     {
-        BattleTimeScale = scale;
         UnityEngine.Time.timeScale = scale;
     }
 }
@@ -172,9 +164,6 @@ public static class GameCounter
 
     /// <summary>Sets a counter.</summary>
     public static void SetCounter(string key, long value) => Counters[key] = value;
-
-    /// <summary>Forgets every counter.</summary>
-    public static void Reset() => Counters.Clear();
 }
 
 /// <summary>The game's configuration tables.</summary>

@@ -42,7 +42,9 @@ public sealed class Session
           focus off|on                      the game window loses or gets the focus
           click speed <level>|wait <id>     click a speed button or a wait menu item on the page
           wheel <notches>                   turn the mouse wheel over the speed buttons
-          typing on|off, rebind on|off      a text field has the keyboard / a key is being rebound
+          typing on|off                     a text field has the keyboard
+          rebind on|off|<action>            a key is being rebound (on: Pause, or the action's name or number)
+          page reload                       the game rebuilds its HUD pages
           lang zh|en                        the game's language
           wave on|off, damage house|trap, emergency, drone, load drones, crop, need <name> <percent>,
           sick, message [trade], power off|on, plan wave <hour>, lure <seconds>, craft [minutes],
@@ -138,8 +140,10 @@ public sealed class Session
                     Frames(1);
                     break;
                 case "focus" when OnOff(arg) is bool isOn: Application.isFocused = isOn; Frames(1); break;
-                case "typing" when OnOff(arg) is bool isOn: ExiledToolkit.Typing.IsActive = isOn; break;
+                case "typing" when OnOff(arg) is bool isOn: ExiledToolkit.Typing.IsActive = HotKeyManager.IsUGUIFocused = isOn; break;
                 case "rebind" when OnOff(arg) is bool isOn: _keys._listeningAction = isOn ? HotKeyAction.Pause : null; break;
+                case "rebind" when Enum.TryParse(words.ElementAtOrDefault(1), true, out HotKeyAction action): _keys._listeningAction = action; break;
+                case "page" when arg == "reload": _page.Reload(); break;
                 case "lang" when arg is "zh" or "en": SettingManager.Instance.Language = arg; break;
                 case "menu" when words.Length == 3 && Screen(words[1]) is Type screen && words[2].ToLowerInvariant() is "open" or "close":
                     if (words[2].ToLowerInvariant() == "open") _ui.Open(screen);

@@ -24,11 +24,9 @@ namespace Il2CppSystem
         internal static Type For(System.Type managed) => Known.GetOrAdd(managed, t => new Type(t));
     }
 
-    /// <summary>A wrapped nullable value.</summary>
+    /// <summary>A wrapped nullable value; only its class is used, for the size of its values.</summary>
     public sealed class Nullable<T> : Il2CppObjectBase where T : struct
     {
-        /// <summary>Holds the value, or none.</summary>
-        public T? Value;
     }
 
     /// <summary>A wrapped one-argument callback.</summary>

@@ -72,13 +72,6 @@ public static class Input
 
     /// <summary>Ends the frame: no key is newly down any more.</summary>
     public static void EndFrame() => Down.Clear();
-
-    /// <summary>Lets every key go.</summary>
-    public static void Reset()
-    {
-        Held.Clear();
-        Down.Clear();
-    }
 }
 
 /// <summary>The application window.</summary>

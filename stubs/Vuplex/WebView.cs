@@ -3,7 +3,7 @@
  * stand-in page that keeps the scripts it is sent (and logs them to webview.log in Folder) and
  * answers each on a later frame. It answers "ok", except that a script taking one of the page's
  * click or wheel queues answers with what the host's click and wheel commands queued there, and the
- * page-watch script answers with an unchanging look.
+ * page-watch script answers with a look that changes only when the game rebuilds its pages (Reload).
  */
 using System;
 using System.Collections.Generic;
@@ -40,6 +40,7 @@ public sealed class PageView : IWebView
     private readonly List<string> _waitClicks = new();
     private readonly List<Reply> _replies = new();
     private int _wheelSteps;
+    private int _rebuilds;
 
     /// <summary>A result on its way back, sent in the given frame.</summary>
     private sealed record Reply(int Frame, Il2CppSystem.Action<string> Callback, string Text);
@@ -88,10 +89,17 @@ public sealed class PageView : IWebView
         return true;
     }
 
+    /// <summary>The game rebuilds its HUD pages: they look new and have lost their wheel listeners.</summary>
+    public void Reload()
+    {
+        _rebuilds++;
+        IsWheelOn = false;
+    }
+
     /// <summary>What the page answers the script.</summary>
     private string Run(string script)
     {
-        if (script.Contains(WatchRoot)) return "ok:0|";
+        if (script.Contains(WatchRoot)) return "ok:" + _rebuilds.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|";
         if (script.Contains(WheelOn + "=true")) IsWheelOn = true;
         else if (script.Contains(WheelOn + "=false")) IsWheelOn = false;
         if (script.Contains(SpeedClicks)) return Take(_speedClicks);

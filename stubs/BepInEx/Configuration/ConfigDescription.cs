@@ -16,12 +16,11 @@ public sealed record ConfigDefinition(string Section, string Key)
 /// <summary>What a setting is for and what it accepts.</summary>
 public sealed class ConfigDescription
 {
-    /// <summary>Describes a setting; the tags are for other tools.</summary>
+    /// <summary>Describes a setting; the tags are for other tools and are not kept.</summary>
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
         Description = description ?? "";
         AcceptableValues = acceptableValues;
-        Tags = tags ?? Array.Empty<object>();
     }
 
     /// <summary>The text written above the setting.</summary>
@@ -29,9 +28,6 @@ public sealed class ConfigDescription
 
     /// <summary>The values it accepts, or null for any.</summary>
     public AcceptableValueBase AcceptableValues { get; }
-
-    /// <summary>Extra marks for other tools.</summary>
-    public object[] Tags { get; }
 }
 
 /// <summary>A rule for the values a setting accepts.</summary>
