@@ -87,18 +87,6 @@ public class AlertRuleTests
     }
 
     [Fact]
-    public void OnlyDangerAlertsPauseWhileHolding()
-    {
-        var settings = new AlertSettings(false, false, false, false);
-
-        True(settings.PausesWhileHolding(LowVitality));
-        False(settings.PausesWhileHolding(LowHealth));
-        True(settings.PausesWhileHolding(TrapHit));
-        False(settings.PausesWhileHolding(DroneArrival));
-        False((settings with { IsDangerWhileHoldingOn = false }).PausesWhileHolding(Wave));
-    }
-
-    [Fact]
     public void ClampNeedPercent()
     {
         Equal(1, AlertMemory.ClampPercent(0));

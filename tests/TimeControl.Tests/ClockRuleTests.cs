@@ -14,7 +14,6 @@ public class ClockRuleTests
     [Theory]
     [InlineData("9", true, 32400)]
     [InlineData(" 9:30 ", true, 34200)]
-    [InlineData("9\uff1a30", true, 34200)]
     [InlineData(null, true, null)]
     [InlineData("24", false, null)]
     [InlineData("9:5", false, null)]

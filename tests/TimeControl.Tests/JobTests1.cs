@@ -6,6 +6,7 @@
  * where the pause key and the hold keys give way, the keys before the disaster, the trip home.
  */
 using System.Text.RegularExpressions;
+using TimeControl.Core;
 using Xunit;
 using static TimeControl.Tests.HostRun;
 
@@ -29,7 +30,8 @@ public class JobTests1
             Assert.Contains("[Info   : Time Control] " + line, p.Output);
             Assert.Contains(line, p.Log);
         }
-        Assert.NotEmpty(p.Page);
+        foreach (string sent in new[] { "opacity:0.5!important", "__tcWheelOn=true", PageWatch.Script })
+            Assert.Contains(sent, p.Page);
     }
 
     [Fact]
@@ -63,6 +65,7 @@ public class JobTests1
             "[SlowButton]\nSlowSpeeds = 0.4,0.2\n");
 
         Assert.Equal(["0.5x", "0.4x", "0.2x", "0.5x"], Seen(p, "time scale"));
+        Assert.DoesNotContain("slow button: game speed was", p.Log);
     }
 
     [Fact]
@@ -125,8 +128,10 @@ public class JobTests1
     {
         Played p = Run("enter home; hold LeftShift; wait 0.3; status; release LeftShift; wait 0.3; status",
             "[Keys]\nGameHoldKeySpeed = 2.5\n");
+        Played faster = Run("enter home; key Alpha3; key Alpha3; hold LeftShift; wait 0.3; status", "[Keys]\nGameHoldKeySpeed = 1.5\n");
 
         Assert.Equal(["10x", "1x"], Seen(p, "time scale"));
+        Assert.Equal("8x", Seen(faster, "time scale").Single());
     }
 
     [Fact]
@@ -232,14 +237,15 @@ public class JobTests1
     public void PauseKey_GivesWayWhereTheGameBindsItWhileTypingAndWhileRebinding()
     {
         Played bound = Run("enter home; key Alpha2; wait 0.5; key Alpha1; wait 0.3; status", "[Keys]\nPauseToggleKey = Alpha1\n");
-        Played typing = Run("enter home; typing on; key Space; wait 0.3; status", isToolkitInstalled: true);
+        Played typing = Run("enter home; typing on; key Space; wait 0.3; status");
         Played rebinding = Run("enter home; rebind on; key Space; wait 0.3; status");
+        Played rebindingFirst = Run("enter home; rebind 0; key Space; wait 0.3; status");
 
         Assert.Equal("1x", Seen(bound, "time scale").Single());
         Assert.Contains("Alpha1 is bound to one of the game's own actions, so it does not pause", bound.Log);
         Assert.Contains("typing True", typing.Log);
         Assert.Contains("Space pressed where it does not pause", rebinding.Log);
-        Assert.All(new[] { bound, typing, rebinding }, p => Assert.Equal("no", Seen(p, "paused").Single()));
+        Assert.All(new[] { bound, typing, rebinding, rebindingFirst }, p => Assert.Equal("no", Seen(p, "paused").Single()));
     }
 
     [Fact]

@@ -38,8 +38,11 @@ public class JobTests2
         Played slow = Run("enter home; wait 1; key Alpha3; order 3; wait 2; status; order 10; wait 0.5; status",
             NoIdle + "[Alerts]\nOnQueueEmpty = Slow\nQueueEmptySlowSpeed = Normal\n");
         Played pause = Run("enter home; wait 1; order 3; wait 4; status", NoIdle + "[Alerts]\nOnQueueEmpty = Pause\n");
+        Played lastSlow = Run("enter home; key BackQuote; key BackQuote; key BackQuote; key Alpha2; order 3; wait 6; status",
+            NoIdle + "[Alerts]\nOnQueueEmpty = Slow\nQueueEmptySlowSpeed = Slow\n");
 
         Assert.Equal(["1", "3"], Seen(slow, "speed level"));
+        Assert.Equal("0.25x", Seen(lastSlow, "time scale").Single());
         Assert.Equal("yes", Seen(pause, "paused").Single());
         Assert.Contains("t='Paused: queue empty'", pause.Page);
     }
@@ -130,10 +133,11 @@ public class JobTests2
     [Fact]
     public void Job25_PausedBannerIsDimmed()
     {
-        Played dim = Run("enter home; wait 1", "[Display]\nPauseOverlayOpacity = 0.3\n");
+        Played dim = Run("enter home; wait 1; page reload; wait 1", "[Display]\nPauseOverlayOpacity = 0.3\n");
         Played full = Run("enter home; wait 1", "[Display]\nPauseOverlayOpacity = 1\n");
 
-        Assert.Contains("c='.speedup-strip.is-pause{opacity:0.3!important;pointer-events:none!important;}'", dim.Page);
+        // Sent at start, again once the page is first read, and again after the game rebuilds its pages.
+        Assert.Equal(3, Regex.Matches(dim.Page, @"c='\.speedup-strip\.is-pause\{opacity:0\.3!important;pointer-events:none!important;\}'").Count);
         Assert.DoesNotContain("speedup-strip", full.Page);
     }
 
@@ -167,10 +171,14 @@ public class JobTests2
     public void Job28_AlarmPausesAtItsTimeOfDay()
     {
         Played p = Run("enter home; wait 29; status; wait 2; status; key Space; wait 1; status", NoIdle + "[Alarm]\nAlarmTime = 8:30\n");
+        Played onWaking = Run("enter home; sleep 3; wait 30; status; key Space; wait 1; status",
+            NoIdle + "[Alarm]\nAlarmTime = 9\nAlarmDaily = false\n[Sleep]\nPauseOnWake = false\n");
 
         Assert.Equal(["no", "yes", "no"], Seen(p, "paused"));
         Assert.Equal("day 1 08:30", Seen(p, "clock")[1]);
         Assert.Contains("alarm: the alarm from the settings rang, paused the game", p.Log);
+        Assert.Equal(["yes", "no"], Seen(onWaking, "paused"));
+        Assert.Equal("1x", Seen(onWaking, "time scale").Last());
     }
 
     [Fact]

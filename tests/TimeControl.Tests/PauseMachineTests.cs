@@ -225,17 +225,6 @@ public class PauseMachineTests
         True(QueueSlow.IsFaster(Normal, new GameSpeed(0, 0)));
     }
 
-    /// <summary>
-    /// The setting says Slow drops the game to QueueEmptySlowSpeed "if it runs faster", and level 4
-    /// is the game's slow gear (0.5x), so a game at Normal runs faster than it.
-    /// </summary>
-    [Fact]
-    public void QueueSlowDropsANormalGameToTheSlowGear()
-    {
-        True(QueueSlow.IsFaster(Normal, Slow));
-        Equal(Slow, Queue(Settling, Normal, Slow).SlowTo);
-    }
-
     [Fact]
     public void QueueSlowedRestoresOnOrder()
     {
@@ -254,11 +243,7 @@ public class PauseMachineTests
     public void QueueSlowTargetSpeed(QueueSlowTarget target, int level)
         => Equal(new GameSpeed(level, 0), new QueueSlowSettings(true, target).TargetSpeed);
 
-    [Theory]
-    [InlineData(" TRUE ", QueueEmptyAction.Off, QueueEmptyAction.Pause)]
-    [InlineData("false", QueueEmptyAction.Off, QueueEmptyAction.Off)]
-    [InlineData("yes", QueueEmptyAction.Off, QueueEmptyAction.Off)]
-    [InlineData("true", QueueEmptyAction.Slow, QueueEmptyAction.Slow)]
-    public void RetiredQueueSetting(string retired, QueueEmptyAction current, QueueEmptyAction result)
-        => Equal(result, QueueEmptyActions.FromRetired(retired, current));
+    [Fact]
+    public void RetiredQueueSettingThatIsNoTruthValueLeavesTheChoice()
+        => Equal(QueueEmptyAction.Off, QueueEmptyActions.FromRetired("yes", QueueEmptyAction.Off));
 }

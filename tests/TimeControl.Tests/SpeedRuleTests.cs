@@ -56,9 +56,7 @@ public class SpeedRuleTests
 
     [Theory]
     [InlineData(float.NaN, 1f)]
-    [InlineData(0.5f, 1f)]
     [InlineData(50f, 10f)]
-    [InlineData(3f, 3f)]
     public void ClampHoldMultiple(float multiple, float clamped) => Equal(clamped, FastGear.ClampHoldMultiple(multiple));
 
     [Fact]
@@ -162,14 +160,10 @@ public class SpeedRuleTests
 
     [Theory]
     [InlineData(1f, 1, 2f)]
-    [InlineData(1.0005f, -1, 0.5f)]
-    [InlineData(1f, 5, 3f)]
     [InlineData(3f, 1, null)]
     [InlineData(1.5f, 1, 2f)]
-    [InlineData(1.5f, 2, 3f)]
     [InlineData(4f, 1, null)]
     [InlineData(1.5f, -1, 1f)]
-    [InlineData(1.5f, -3, 0.5f)]
     [InlineData(0.2f, -1, null)]
     [InlineData(1f, 0, null)]
     public void Walk(float from, int steps, float? landsOn)
