@@ -203,6 +203,10 @@ public sealed class Plugin : BasePlugin
         // One TimeLog is shared by every part; its Write and WriteFileOnly methods are handed out
         // below as plain delegates. The file sits in the BepInEx root folder.
         var timeLog = new TimeLog(Log, Path.Combine(Paths.BepInExRootPath, "time-control.log"));
+        timeLog.TrimIfLarge();
+        // Marks each session's start in the log, after trimming, with the two settings that can't
+        // change until a restart.
+        timeLog.Write($"===== Time Control {Version} started: sleep fast-forward {OnOff(isSleepFastForwardOn)}, on expeditions {OnOff(isExpeditionOn)}");
         // Holds only values frozen at start: parsed slow speeds, fast multiples, both keys and the
         // two captured bools.
         var settings = new SpeedSettings(
@@ -215,10 +219,6 @@ public sealed class Plugin : BasePlugin
             isExpeditionOn);
         // A single instance is handed to every patch group below.
         var harmony = new Harmony(Guid);
-        timeLog.TrimIfLarge();
-        // Marks each session's start in the log, after trimming, with the two settings that can't
-        // change until a restart.
-        timeLog.Write($"===== Time Control {Version} started: sleep fast-forward {OnOff(isSleepFastForwardOn)}, on expeditions {OnOff(isExpeditionOn)}");
         SpeedPatches.Apply(harmony, settings, timeLog.Write);
         // Must run before the watch below, whose callback reads AlertsConfig.IsQueuePauseOn and
         // AlertsConfig.MoreOn.

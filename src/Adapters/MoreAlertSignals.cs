@@ -151,7 +151,7 @@ internal static class MoreAlertSignals
     /// not positive.</summary>
     static float? Fraction(AttributeComponent attributes, AttrName need, AttrName max, float ratio)
     {
-        float? value = Raw(attributes, need, ratio) / ratio;
+        float? value = Raw(attributes, need, ratio);
         float? ceiling = Raw(attributes, max, ratio);
         // Needs a present value and a cap above zero; without the cap check, a zero cap would
         // divide into infinity or NaN.

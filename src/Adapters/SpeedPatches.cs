@@ -464,7 +464,7 @@ internal static partial class SpeedPatches
 
     // While one of our slow speeds is held, the game's idle slowdown is
     // skipped.
-    private static bool SkipGameIdleSlowdownOnOurSpeeds() => !IsOnOurSlowSpeed;
+    private static bool SkipGameIdleSlowdownOnOurSpeeds(GameTimeManager __instance) => HeldSlowSpeed(__instance) is null;
 
     // The game's own temporary speed-up runs unless it is the holding kind.
     private static bool SkipGameSleepSpeedUp(SpeedUpType speedUpType) =>

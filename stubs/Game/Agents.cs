@@ -146,17 +146,17 @@ public class AttributeComponent : AgentComponent
     /// <summary>The attribute's total, whole.</summary>
     public int GetTotalValue_Int(AttrName name) => (int)GetTotalValue_Float(name);
 
-    /// <summary>Sets the attribute's base value: a float attribute (the needs) or an int one (the caps).</summary>
+    /// <summary>Sets the attribute's base value: a float attribute (the needs and their caps) or an int one.</summary>
     public void Set(AttrName name, float value, bool isSingle)
         => AttrDict[name] = new AttrValue { IsSingle = isSingle, Base = (long)System.Math.Round(isSingle ? value * GameKey.Attr_ScalingRatio : value) };
 
-    /// <summary>A character's attributes: each need a float, full at its int cap of 100.</summary>
+    /// <summary>A character's attributes: each need a float, full at its float cap of 100.</summary>
     public static AttributeComponent ForCharacter()
     {
         AttributeComponent attributes = new();
         foreach ((AttrName need, AttrName cap) in Needs)
         {
-            attributes.Set(cap, 100f, false);
+            attributes.Set(cap, 100f, true);
             attributes.Set(need, 100f, true);
         }
         return attributes;

@@ -184,6 +184,7 @@ public class JobTests1
         Played camera = Run("enter home; key G", "[Keys]\nCenterCameraKey = Gee\n");
 
         Assert.Contains("PauseToggleKey 'Spcae' is not a Unity key name, pause toggle off", bad.Log);
+        Assert.True(bad.Log.IndexOf("===== Time Control") < bad.Log.IndexOf("PauseToggleKey 'Spcae'"), "filed under this session's start");
         Assert.Contains("HoldFastKey 'Ex' is not a Unity key name, so that hold key is off", bad.Log);
         Assert.DoesNotContain("HoldSlowKey '", bad.Log);
         Assert.Contains("hold fast key None, hold slow key None", bad.Log);
