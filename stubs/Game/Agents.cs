@@ -146,9 +146,9 @@ public class AttributeComponent : AgentComponent
     /// <summary>The attribute's total, whole.</summary>
     public int GetTotalValue_Int(AttrName name) => (int)GetTotalValue_Float(name);
 
-    /// <summary>Sets the attribute's base value: a float attribute (the needs and their caps) or an int one.</summary>
-    public void Set(AttrName name, float value, bool isSingle)
-        => AttrDict[name] = new AttrValue { IsSingle = isSingle, Base = (long)System.Math.Round(isSingle ? value * GameKey.Attr_ScalingRatio : value) };
+    /// <summary>Sets a float attribute's base value (the needs and their caps), fixed-point.</summary>
+    public void Set(AttrName name, float value)
+        => AttrDict[name] = new AttrValue { IsSingle = true, Base = (long)System.Math.Round(value * GameKey.Attr_ScalingRatio) };
 
     /// <summary>A character's attributes: each need a float, full at its float cap of 100.</summary>
     public static AttributeComponent ForCharacter()
@@ -156,8 +156,8 @@ public class AttributeComponent : AgentComponent
         AttributeComponent attributes = new();
         foreach ((AttrName need, AttrName cap) in Needs)
         {
-            attributes.Set(cap, 100f, true);
-            attributes.Set(need, 100f, true);
+            attributes.Set(cap, 100f);
+            attributes.Set(need, 100f);
         }
         return attributes;
     }

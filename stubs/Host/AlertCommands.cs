@@ -145,7 +145,7 @@ internal static class AlertCommands
         if (attributes == null) return "no leading role";
         AttrName cap = System.Array.Find(AttributeComponent.Needs, pair => pair.Need == need).Cap;
         float value = attributes.GetTotalValue_Float(cap) * percent / 100f;
-        attributes.Set(need, value, true);
+        attributes.Set(need, value);
         return $"{name} is at {percent}% ({value:0.#} of {attributes.GetTotalValue_Int(cap)})";
     }
 
