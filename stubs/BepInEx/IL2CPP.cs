@@ -51,7 +51,7 @@ public abstract class BasePlugin
     /// <summary>Creates a component of type T on a fresh native object and keeps it running.</summary>
     public T AddComponent<T>() where T : MonoBehaviour
     {
-        var component = (T)Activator.CreateInstance(typeof(T), (nint)Il2CppObjectBase.NewPointer());
+        var component = (T)Activator.CreateInstance(typeof(T), Il2CppObjectBase.NewPointer());
         Components.Add(component);
         return component;
     }

@@ -62,7 +62,7 @@ public class HotKeyManager : BaseSingleton<HotKeyManager>
     /// <summary>True while a text field of the web UI has the focus.</summary>
     public bool _isTextInputActive;
 
-    /// <summary>True while the game's own pause holds time.</summary>
+    /// <summary>True while a menu holds time (the world is stopped).</summary>
     public bool _isTimePaused;
 
     /// <summary>The kind of run being played.</summary>

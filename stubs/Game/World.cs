@@ -144,7 +144,7 @@ public static class Toolset
     public static float GameSecondsPerRealSecond { get; set; } = 60f;
 
     /// <summary>The game-time length of the given clock seconds, in the units trees count in.</summary>
-    public static float GetGameTime_Float(float realSeconds) => realSeconds / GameSecondsPerRealSecond;
+    public static float GetGameTime_Float(float clockSeconds) => clockSeconds / GameSecondsPerRealSecond;
 }
 
 /// <summary>Game-wide constants.</summary>

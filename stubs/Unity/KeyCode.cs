@@ -1,6 +1,5 @@
 /*
- * Stand-in for UnityEngine.KeyCode: the key names a player writes in the settings file, with
- * numbers of their own.
+ * Stand-in for UnityEngine.KeyCode: the key names a player writes in the settings file.
  */
 namespace UnityEngine;
 
