@@ -1,7 +1,8 @@
 /*
  * A Unity component that drives the add-on's time rules from Update and LateUpdate. Each check
- * that CheckPace lets through first finds the game's time manager. It resets every watch when
- * there is no manager, when the game has not started, or when the manager's pointer changes.
+ * that CheckPace lets through first finds the game's time manager. It resets the pause watches
+ * when there is no manager or when the manager's pointer changes, and the alert and extra watches
+ * while the game has not started.
  * Otherwise it feeds snapshots of the game into a fixed chain of state machines: speed keys,
  * sleep, alerts, away, waits, idle, queue slowing and expedition finish. It carries out each
  * returned command as a speed change, a pause or a stored resume speed, then pushes throttled view
@@ -23,7 +24,7 @@ using TimeControl.Core;
 namespace TimeControl.Adapters;
 
 /// <summary>
-/// All mutable state lives in the instance fields below. It is read and written only on Unity's
+/// The per-world state lives in the instance fields below. It is read and written only on Unity's
 /// main thread, through Update and LateUpdate.
 /// </summary>
 public sealed class ClockTicker : MonoBehaviour
@@ -207,9 +208,10 @@ public sealed class ClockTicker : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs one full pass. Inputs are consumed first: button clicks, hold keys and manual changes.
-    /// Then come the heal steps, then the state machines in dependency order, then the views. Later
-    /// machines see the speed changes made by earlier ones because each one re-reads IsPausedScale.
+    /// Runs one full pass. Inputs are consumed first: button clicks and hold keys. Then come the
+    /// heal steps, then the manual changes are taken, then the state machines in dependency order,
+    /// then the views. Later machines see the speed changes made by earlier ones because each one
+    /// re-reads IsPausedScale.
     /// </summary>
     [HideFromIl2Cpp]
     private void Check(float now, float elapsed)
@@ -374,9 +376,8 @@ public sealed class ClockTicker : MonoBehaviour
         // Counts as holding up only while sleep tracking is active and the leading role is still
         // busy. While awake this is always false, whatever the role is doing.
         bool wasHoldingUp = _sleep is not SleepWatch.Awake && time.IsLeadingRoleBusy();
-        GameSpeed seenSpeed = SpeedPatches.CurrentSpeed(time, isPaused);
-        SleepSnapshot seen = new(isAsleep, IsFastForwarding(time), wasHoldingUp, isPaused, seenSpeed, wasChangedByHand,
-            isLeavingExpedition);
+        SleepSnapshot seen = new(isAsleep, IsFastForwarding(time), wasHoldingUp, isPaused,
+            SpeedPatches.CurrentSpeed(time, isPaused), wasChangedByHand, isLeavingExpedition);
         SleepWatch before = _sleep;
         SleepStep step = SleepWatch.Next(before, seen, sleepSettings);
         // For a pause-on-wake step the new state is stored before the game is paused. Every other
@@ -406,12 +407,12 @@ public sealed class ClockTicker : MonoBehaviour
             case SleepCommand.FastForward forward:
                 // Fast-forward is speed level 3 on the gear the command carries. SleepSettings
                 // supplies that gear from SpeedPatches.FastestGear.
-                SpeedPatches.ChangeSpeed(time, new GameSpeed(3, forward.Gear));
+                SpeedPatches.ChangeSpeed(time, new GameSpeed(PauseToggle.Triple, forward.Gear));
                 break;
             case SleepCommand.PauseOnWake wake:
                 if (!time.IsPausedScale())
                 {
-                    SpeedPatches.ChangeSpeed(time, 0);
+                    SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
                 }
 
                 SpeedPatches.SetResumeSpeed(wake.ResumeAt);
@@ -531,7 +532,7 @@ public sealed class ClockTicker : MonoBehaviour
         bool isWaveActive = settings.IsWaveOn && _danger.IsWaveActive;
         bool isQueueBusy = settings.IsQueueEmptyOn && time.IsLeadingRoleBusy();
         AlertSnapshot snapshot = new(canPause, time.IsPausedScale(), isWaveActive, emergencies, dronesLanded, isQueueBusy,
-            elapsed, wasChangedByHand, more, SpeedPatches.IsHoldingGameKey(time), GameTimers.IsWaitedOut(timer));
+            elapsed, wasChangedByHand, more, SpeedPatches.IsHoldingGameKey(time), GameTimers.IsPausable(timer));
         AlertStep step = AlertPause.Next(_alert, snapshot, settings);
         _alert = step.State;
         // A held alert pause that the machine releases goes back to the last running level. For
@@ -548,7 +549,7 @@ public sealed class ClockTicker : MonoBehaviour
         }
 
         // Pausing is level 0. The log names LastRunningLevel as the level play will resume at.
-        SpeedPatches.ChangeSpeed(time, 0);
+        SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
         LogFileOnly?.Invoke(
             $"alert: {Describe(alert)}, paused the game; play or the pause key resumes speed level {SpeedPatches.LastRunningLevel}");
     }
@@ -587,21 +588,21 @@ public sealed class ClockTicker : MonoBehaviour
             _idle = step.State;
         }
 
-        Carry(time, step.Command);
+        CarryIdle(time, step.Command);
         _idle = step.State;
-        LogTransition(before, step, seen, timer);
+        LogIdle(before, step, seen, timer);
     }
 
     /// <summary>
     /// Idle resume applies only if the game is still paused, so a speed the player set meanwhile is
     /// not overridden.
     /// </summary>
-    private static void Carry(GameTimeManager time, IdleCommand command)
+    private static void CarryIdle(GameTimeManager time, IdleCommand command)
     {
         switch (command)
         {
             case IdleCommand.Pause:
-                SpeedPatches.ChangeSpeed(time, 0);
+                SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
                 break;
             case IdleCommand.Resume resume when time.IsPausedScale():
                 SpeedPatches.ChangeSpeed(time, resume.Level);
@@ -650,7 +651,7 @@ public sealed class ClockTicker : MonoBehaviour
     /// both is logged as the disaster starting. Released-from-frozen is logged only when no command
     /// was given.
     /// </summary>
-    private static void LogTransition(IdlePause from, IdleStep step, IdleSnapshot seen, GameTimer timer)
+    private static void LogIdle(IdlePause from, IdleStep step, IdleSnapshot seen, GameTimer timer)
     {
         string? line = step.Command switch
         {
@@ -917,7 +918,7 @@ public sealed class ClockTicker : MonoBehaviour
         if (step.IsPausing)
         {
             _away = step.State;
-            SpeedPatches.ChangeSpeed(time, 0);
+            SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
         }
 
         // The resume applies only while the game is still paused, so a speed the player chose
@@ -1200,7 +1201,7 @@ public sealed class ClockTicker : MonoBehaviour
 
         // Hold starts, custom presses and the wheel are refused while waiting is not over, during
         // an expedition finish, fast-forward, the game's hold boost, or sleep.
-        bool canChange = GameTimers.IsWaitedOut(timer) && !isLeavingExpedition && !IsFastForwarding(time)
+        bool canChange = GameTimers.IsPausable(timer) && !isLeavingExpedition && !IsFastForwarding(time)
                          && !time.IsHoldBoostActive() && !GameClock.IsLeadingRoleAsleep();
         UpdateHold(time, new HoldSnapshot(isFastDown, isSlowDown, canChange, wasChangedByOthers,
             new HeldFrom(isPaused, SpeedPatches.IsPausedByKey, SpeedPatches.CurrentTarget(time, isPaused, _custom)),
@@ -1596,7 +1597,7 @@ public sealed class ClockTicker : MonoBehaviour
         }
 
         GameSpeed running = SpeedPatches.CurrentSpeed(time, false);
-        SpeedPatches.ChangeSpeed(time, 0);
+        SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
         SpeedPatches.SetResumeSpeed(running);
         LogFileOnly?.Invoke("start paused: the save started paused; play or the pause key resumes " + Describe(running));
     }
@@ -1631,9 +1632,9 @@ public sealed class ClockTicker : MonoBehaviour
 
     /// <summary>
     /// Turns wait commands into speed calls. Arrive pauses if needed and stores the pre-wait speed
-    /// for resume. Restore un-pauses only if the game is running. HandToSleep passes the pre-wait
-    /// speed into the sleep state, so waking puts it back, and does this only while that state is
-    /// asleep.
+    /// for resume. Restore changes the speed while running and sets the resume speed while paused.
+    /// HandToSleep passes the pre-wait speed into the sleep state, so waking puts it back, and does
+    /// this only while that state is asleep.
     /// </summary>
     [HideFromIl2Cpp]
     private void CarryWait(GameTimeManager time, WaitCommand command)
@@ -1646,7 +1647,7 @@ public sealed class ClockTicker : MonoBehaviour
             case WaitCommand.Arrive arrive:
                 if (!time.IsPausedScale())
                 {
-                    SpeedPatches.ChangeSpeed(time, 0);
+                    SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
                 }
 
                 SpeedPatches.SetResumeSpeed(arrive.Before);
@@ -1788,7 +1789,7 @@ public sealed class ClockTicker : MonoBehaviour
         }
 
         GameSpeed running = SpeedPatches.CurrentSpeed(time, false);
-        SpeedPatches.ChangeSpeed(time, 0);
+        SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
         SpeedPatches.SetResumeSpeed(running);
         LogFileOnly?.Invoke(
             $"alarm: {Describe(ring)} rang, paused the game; play or the pause key resumes speed level {SpeedPatches.LastRunningLevel}");
@@ -1836,7 +1837,7 @@ public sealed class ClockTicker : MonoBehaviour
                       + ", " + woke);
                 break;
             case SleepUntilCommand.Pause:
-                SpeedPatches.ChangeSpeed(time, 0);
+                SpeedPatches.ChangeSpeed(time, PauseToggle.Paused);
                 LogFileOnly?.Invoke("sleep until: up after an alert, paused the game");
                 break;
         }
@@ -1983,9 +1984,9 @@ public sealed class ClockTicker : MonoBehaviour
     /// <summary>
     /// Percent threshold handed to AlertMemory for the low-need alerts.
     /// </summary>
-    internal static int LowNeedPercent = 20;
+    internal static int LowNeedPercent = AlertMemory.DefaultLowNeedPercent;
 
-    internal static ClockSettings Settings = new(false, 3f, false, false, false,
+    internal static ClockSettings Settings = new(false, IdlePause.DefaultDelaySeconds, false, false, false,
         new AlertSettings(false, false, false, false, default, true), new BadgeSettings(false, false, false), false, "");
 
     /// <summary>

@@ -49,8 +49,8 @@ internal static class GameFreeze
             }
             bool isPaused = world.IsPause;
             // The UI is only queried while the world is paused and the state is not
-            // MenuFreeze.Games; otherwise ui stays null and no menu counts as open.
-            ReduxUISystem? ui = isPaused && _state is not MenuFreeze.Games
+            // MenuFreeze.GamesOwn; otherwise ui stays null and no menu counts as open.
+            ReduxUISystem? ui = isPaused && _state is not MenuFreeze.GamesOwn
                                 && ReduxUISystem.IsInstanceCreated
                 ? ReduxUISystem.Instance : null;
             bool hasPlayerMenu = ui != null

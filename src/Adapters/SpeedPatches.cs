@@ -33,7 +33,7 @@ internal static partial class SpeedPatches
     /// The level a pause resumes at. CurrentSpeed reports it while paused and TogglePause resumes
     /// to it, so it has to hold a running level, which SetResumeSpeed sets.
     /// </summary>
-    internal static int LastRunningLevel = 1;
+    internal static int LastRunningLevel = PauseToggle.Normal;
 
     /// The multiple the hold-to-speed-up keys drive. Set with the settings at
     /// startup and when a settings change is applied.
@@ -59,7 +59,7 @@ internal static partial class SpeedPatches
     /// Index into _slowSpeeds of the slow speed being held. -1 means the game's own slow speed, and
     /// any index outside the list counts the same way through IsOnOurSlowSpeed.
     /// </summary>
-    private static int _slowIndex = -1;
+    private static int _slowIndex = SlowGear.GamesOwn;
     /// <summary>
     /// Where the last slow or fast press started, recorded by BeforeSpeedChange before the game
     /// changes level and read by the postfixes to pick the next index or gear.
@@ -69,7 +69,7 @@ internal static partial class SpeedPatches
     /// The chosen fast gear, counted from 1. Zero means the game's own high speed with no multiple
     /// of ours applied.
     /// </summary>
-    private static int _fastGear = 0;
+    private static int _fastGear = FastGear.GamesOwn;
     private static FastPress _fastPressFrom = FastPress.FromOtherSpeed;
     /// <summary>
     /// Set only for the length of one ChangeSpeedAs call and put back to Game in its finally block,
@@ -140,7 +140,7 @@ internal static partial class SpeedPatches
             Patch(harmony, typeof(GameTimeManager), "ChangeGameSpeed", null, "HoldChosenSlowSpeed",
                 false,
                 "slow button goes on from the game's own slow to "
-                + string.Join(" then ", Labels()),
+                + string.Join(" then ", SlowLabels()),
                 "the slow button keeps the game's behaviour");
             // The game's idle slowdown would drop our slow speeds, so it is
             // skipped while one of them is held.
@@ -177,7 +177,7 @@ internal static partial class SpeedPatches
         // The field lookup comes before the key hook is placed, so the pointer is ready, or
         // zeroed, before the first key update reads it.
         FindListeningActionField();
-        // isLast gives this postfix Priority.Last, so it runs after the other patches on Update.
+        // isLast gives this prefix Priority.Last, so it runs after the other prefixes on Update.
         // Its __runOriginal argument reports whether some prefix skipped the game's Update.
         Patch(harmony, typeof(HotKeyManager), "Update", "HandleSpeedKeys", null, true,
             KeysHooked(settings.PauseKey),
@@ -217,14 +217,14 @@ internal static partial class SpeedPatches
     public static float? HeldFastSpeed(GameTimeManager time)
     {
         // Gear 0 means the game's own high speed, which needs no override.
-        if (!OwnsFastGear || _fastGear == 0)
+        if (!OwnsFastGear || _fastGear == FastGear.GamesOwn)
         {
             return null;
         }
 
         // The game's level 3 is its high speed. While paused, or at any other level, the game's
         // own scale stays in place.
-        if (time.IsPausedScale() || time.GetSpeedLevel() != 3)
+        if (time.IsPausedScale() || time.GetSpeedLevel() != PauseToggle.Triple)
         {
             return null;
         }
@@ -258,7 +258,7 @@ internal static partial class SpeedPatches
     {
         // Resets the fast gear and the pause flags. The slow index and LastRunningLevel are not
         // touched here.
-        _fastGear = 0;
+        _fastGear = FastGear.GamesOwn;
         _isPausedByKey = false;
         _wasPauseRefused = false;
     }
@@ -380,11 +380,11 @@ internal static partial class SpeedPatches
     /// <summary>
     /// The slow speed labels, in order, for the log line that describes the slow button's cycle.
     /// </summary>
-    private static IEnumerable<string> Labels()
+    private static IEnumerable<string> SlowLabels()
     {
-        foreach (float multiple in _slowSpeeds)
+        foreach (float speed in _slowSpeeds)
         {
-            yield return SlowGear.Label(multiple);
+            yield return SlowGear.Label(speed);
         }
     }
 
@@ -427,9 +427,8 @@ internal static partial class SpeedPatches
 
     private static HarmonyMethod Hook(string name, bool isLast)
     {
-        // 400 is Harmony's normal priority. isLast makes the hook run after the others on the same
-        // method.
-        return new HarmonyMethod(typeof(SpeedPatches), name) { priority = isLast ? Priority.Last : 400 };
+        // isLast makes the hook run after the others on the same method.
+        return new HarmonyMethod(typeof(SpeedPatches), name) { priority = isLast ? Priority.Last : Priority.Normal };
     }
 
     /// <summary>
@@ -499,7 +498,7 @@ internal static partial class SpeedPatches
             }
 
             // A pause the player asked for is the pause key's.
-            _isPausedByKey = speed == 0 && _changeSource == ChangeSource.Player;
+            _isPausedByKey = speed == PauseToggle.Paused && _changeSource == ChangeSource.Player;
 
             // Read before the game applies the new level, so the press origin describes the speed
             // being left.
@@ -523,7 +522,7 @@ internal static partial class SpeedPatches
     /// </summary>
     private static void HoldChosenSlowSpeed(GameTimeManager __instance, int speed)
     {
-        if (speed != 4)
+        if (speed != PauseToggle.Slow)
         {
             return;
         }
@@ -534,12 +533,12 @@ internal static partial class SpeedPatches
                 return;
             }
 
-            // A forced index, set by ApplyTarget, replaces the step. -1 forces the game's own
-            // slow. Otherwise the index advances from where the press started.
+            // A forced index, set by ChangeSpeed or ApplyTarget, replaces the step. -1 forces the
+            // game's own slow. Otherwise the index advances from where the press started.
             _slowIndex = _forcedSlowIndex ?? SlowGear.NextIndex(_slowIndex, _slowSpeeds.Count, _slowPressFrom);
             // An index outside the list leaves the game's own slow scale in place and is logged as
             // such.
-            float? held = IsOnOurSlowSpeed ? _slowSpeeds[_slowIndex] : (float?)null;
+            float? held = IsOnOurSlowSpeed ? _slowSpeeds[_slowIndex] : null;
             if (held is float scale)
             {
                 GameClock.HoldSpeed(__instance, scale);
@@ -578,11 +577,11 @@ internal static partial class SpeedPatches
 
             // A named gear is used only when the change is to level 3. Any other level steps the
             // gear through GearAfter.
-            _fastGear = speed == 3 && _forcedFastGear is int forced
+            _fastGear = speed == PauseToggle.Triple && _forcedFastGear is int forced
                 ? FastGear.Valid(forced, _fastMultiples.Count)
                 : FastGear.GearAfter(_fastGear, _fastMultiples.Count, speed, _fastPressFrom);
 
-            if (speed != 3)
+            if (speed != PauseToggle.Triple)
             {
                 return;
             }
@@ -612,7 +611,7 @@ internal static partial class SpeedPatches
         string line = HeldFastSpeed(time) is float held
             ? $"fast button: holding {held:0.##}x ({FastGear.Label(FastMultiple())}"
                 + $" the game's high speed of {highest}x)"
-                + (held < highest * FastMultiple() ? $", capped at {40f:0}x" : "")
+                + (held < highest * FastMultiple() ? $", capped at {FastGear.MostScale:0}x" : "")
             : $"fast button: the game's high speed of {highest}x";
         if (line == _lastLoggedFast)
         {
@@ -644,8 +643,8 @@ internal static partial class SpeedPatches
         }
     }
 
-    /// Answers the pause key and the game's own speed keys after the game's
-    /// HotKeyManager has run, where the game is started and its keys are for
+    /// Answers the pause key and the game's own speed keys before the game's
+    /// HotKeyManager.Update runs, where the game is started and its keys are for
     /// the game.
     private static void HandleSpeedKeys(HotKeyManager __instance, bool __runOriginal)
     {
@@ -893,7 +892,7 @@ internal static partial class SpeedPatches
         // speed.
         return FastGear.HoldKeyScale(time.ChapterSpeedUp2, HoldKeyMultiple) is float scale
             ? new SpeedTarget.Custom(scale)
-            : new SpeedTarget.Level(new GameSpeed(3, 0));
+            : new SpeedTarget.Level(new GameSpeed(PauseToggle.Triple, FastGear.GamesOwn));
     }
 
     /// Whether the game's hold-to-speed-up key is busy now.
@@ -986,7 +985,7 @@ internal static partial class SpeedPatches
     }
 
     /// The fast level at the highest fast gear.
-    public static SpeedTarget FastestTarget => new SpeedTarget.Level(new GameSpeed(3, FastestGear));
+    public static SpeedTarget FastestTarget => new SpeedTarget.Level(new GameSpeed(PauseToggle.Triple, FastestGear));
 
     /// The lowest of our slow speeds, the first when several share it, or
     /// null when the mod does not own the slow speed.
@@ -1046,7 +1045,7 @@ internal static partial class SpeedPatches
         GameSpeed speed = CurrentSpeed(time, isPaused);
         // Level 4 stands for one of our slow speeds only while the index is inside the list.
         // Otherwise it is reported as the game's own level 4.
-        return speed.Level == 4 && IsOnOurSlowSpeed
+        return speed.Level == PauseToggle.Slow && IsOnOurSlowSpeed
             ? new SpeedTarget.SlowSpeed(_slowIndex)
             : new SpeedTarget.Level(speed);
     }
@@ -1067,19 +1066,19 @@ internal static partial class SpeedPatches
                     _forcedFastGear = speed.Gear;
                     // -1 steers HoldChosenSlowSpeed to the game's own slow if the level is 4, so a
                     // plain level leaves our slow speeds.
-                    _forcedSlowIndex = -1;
+                    _forcedSlowIndex = SlowGear.GamesOwn;
                     ChangeSpeedAs(time, speed.Level, ChangeSource.Player);
                     break;
                 case SpeedTarget.SlowSpeed { Index: var index }:
                     // The change to level 4 steps the index the usual way first. PinSlowSpeed then
                     // replaces it with the index asked for.
-                    ChangeSpeedAs(time, 4, ChangeSource.Player);
+                    ChangeSpeedAs(time, PauseToggle.Slow, ChangeSource.Player);
                     PinSlowSpeed(time, index);
                     break;
                 case SpeedTarget.Custom { Scale: var scale }:
                     // Gear 0 keeps HoldChosenFastSpeed from applying a multiple, so the exact
                     // custom scale below is the one that stays.
-                    _forcedFastGear = 0;
+                    _forcedFastGear = FastGear.GamesOwn;
                     ChangeSpeedAs(time, CustomLevel(time, scale), ChangeSource.Player);
                     // While paused, only the level is set, and the scale waits for the resume.
                     if (!time.IsPausedScale())
@@ -1107,7 +1106,7 @@ internal static partial class SpeedPatches
         {
             // Attributed to Player only when the pause keys are the mod's own. Then
             // BeforeSpeedChange marks the pause as the key's. Otherwise it counts as a mod change.
-            ChangeSpeedAs(time, 0, isPauseKeysOwn ? ChangeSource.Player : ChangeSource.Mod);
+            ChangeSpeedAs(time, PauseToggle.Paused, isPauseKeysOwn ? ChangeSource.Player : ChangeSource.Mod);
         }
         finally
         {
@@ -1124,10 +1123,10 @@ internal static partial class SpeedPatches
                 SetResumeSpeed(speed);
                 // A plain level resumes without our slow speed, and setting -1 makes level 4 the
                 // game's own slow.
-                _slowIndex = -1;
+                _slowIndex = SlowGear.GamesOwn;
                 break;
             case SpeedTarget.SlowSpeed { Index: var index }:
-                SetResumeSpeed(new GameSpeed(4, 0));
+                SetResumeSpeed(new GameSpeed(PauseToggle.Slow, 0));
                 // The index is limited to the list. Math.Max keeps the upper bound at 0 for an
                 // empty list, and then IsOnOurSlowSpeed stays false.
                 _slowIndex = Math.Clamp(index, 0, Math.Max(_slowSpeeds.Count - 1, 0));
@@ -1367,11 +1366,11 @@ internal static partial class SpeedPatches
     // The game's own speed keys and the level each asks for.
     private static readonly (HotKeyAction Action, int Level)[] GameSpeedKeys =
     {
-        (HotKeyAction.SpeedUp5to1, 4),
-        (HotKeyAction.SpeedUp5to2, 1),
-        (HotKeyAction.SpeedUp5to3, 2),
-        (HotKeyAction.SpeedUp5to4, 3),
-        (HotKeyAction.Pause, 0),
+        (HotKeyAction.SpeedUp5to1, PauseToggle.Slow),
+        (HotKeyAction.SpeedUp5to2, PauseToggle.Normal),
+        (HotKeyAction.SpeedUp5to3, PauseToggle.Double),
+        (HotKeyAction.SpeedUp5to4, PauseToggle.Triple),
+        (HotKeyAction.Pause, PauseToggle.Paused),
     };
     /// <summary>
     /// How close the game's battle scale may be to the hold speed before HoldGameHoldSpeed stops

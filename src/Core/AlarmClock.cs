@@ -46,9 +46,10 @@ public sealed record AlarmClock(long? SetAlarmAt, long? QuickAlarmAt, GameTimer 
         }
 
         var armed = Arm(Follow(state, seen.Timer), reading, settings);
+        // Rings only when it can be confirmed; otherwise nothing changes and the ring waits for a
+        // later check.
         if (!seen.CanRing) return Stay(armed);
 
-        // 先确认再响：确认不了就不动，铃留到下次。
         if (armed.QuickAlarmAt is { } quick && reading.Total >= quick)
             return new AlarmStep(armed with { QuickAlarmAt = null }, AlarmRing.Quick);
 

@@ -49,14 +49,14 @@ namespace TimeControl.Core
         /// <summary>Whether the timer can be paused at all: it is running and nothing else is using it.</summary>
         public static bool CanPause(GameTimer timer, bool isFastForwarding, bool isLeavingExpedition,
             bool isHoldingSpeedUp = false)
-            => GameTimers.IsWaitedOut(timer) && !isFastForwarding && !isLeavingExpedition && !isHoldingSpeedUp;
+            => GameTimers.IsPausable(timer) && !isFastForwarding && !isLeavingExpedition && !isHoldingSpeedUp;
 
         /// <summary>Where the watch goes now, and an alert to raise when it noticed one.</summary>
         public static AlertStep Next(AlertPause state, AlertSnapshot seen, AlertSettings settings)
             => state switch
             {
                 Unseen u => Settle(u, seen),
-                Holding h when seen.IsPaused && !seen.WasSpeedChangedByHand && !seen.IsUnderWaitedTimer
+                Holding h when seen.IsPaused && !seen.WasSpeedChangedByHand && !seen.IsUnderPausableTimer
                                                 => new AlertStep(new Watching(seen.IsWaveActive,
                                                     TrackQueue(h.QueueEmptySeconds, seen).queueEmptySeconds),
                                                     null, ResumesHeldPause: true),
@@ -122,14 +122,14 @@ namespace TimeControl.Core
             var tracked = TrackQueue(queueEmptySeconds, seen);
             // An alert is skipped while the speed-up is held, unless the settings say to pause for
             // it even then.
-            bool IsHeldSeparately(Alert r)
-                => seen.IsHoldingSpeedUp && !settings.PausesWhileHolding(r);
+            bool IsSkippedWhileHolding(Alert alert)
+                => seen.IsHoldingSpeedUp && !settings.PausesWhileHolding(alert);
 
             // The alert is dropped rather than kept for later, because the wave flag still
             // advances. A wave starting while the game is already paused is therefore never raised
             // on a later check.
             if (Raised(wasWaveActive, tracked.hasQueueRunOut, seen, settings) is not { } reason ||
-                seen.IsPaused || !seen.CanPause || IsHeldSeparately(reason))
+                seen.IsPaused || !seen.CanPause || IsSkippedWhileHolding(reason))
                 return Stay(new Watching(seen.IsWaveActive, tracked.queueEmptySeconds));
             // Holding keeps the reason so the pause can be counted. PauseFor tells the owner to
             // pause now.

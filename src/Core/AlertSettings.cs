@@ -1,10 +1,10 @@
 /*
- * Holds which alerts end a wait, plus whether danger alerts pause while speed-up is held.
+ * Holds which alerts pause the game, plus whether danger alerts pause while speed-up is held.
  */
 namespace TimeControl.Core;
 
 /// <summary>
-/// Which alerts pause a timed wait.
+/// Which alerts pause the game.
 /// </summary>
 public readonly record struct AlertSettings(bool IsWaveOn, bool IsEmergencyOn,
                                             bool IsDroneArrivalOn, bool IsQueueEmptyOn,

@@ -1,7 +1,7 @@
 namespace TimeControl.Core;
 
 /// <summary>
-/// What an alert-paused fast-forward sees during one frame.
+/// What the alert pause sees on one check.
 /// </summary>
 public readonly record struct AlertSnapshot(bool CanPause, bool IsPaused, bool IsWaveActive,
                                             int EmergenciesFired, int DronesLanded,
@@ -9,4 +9,4 @@ public readonly record struct AlertSnapshot(bool CanPause, bool IsPaused, bool I
                                             bool WasSpeedChangedByHand,
                                             AlertSet MoreRaised = default,
                                             bool IsHoldingSpeedUp = false,
-                                            bool IsUnderWaitedTimer = true);
+                                            bool IsUnderPausableTimer = true);

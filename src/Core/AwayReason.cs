@@ -5,7 +5,7 @@ namespace TimeControl.Core;
 
 //
 //     What's here:
-//       - Background: Alt-Tab while the game still runs · Menu: pause or settings menu
+//       - Background: Alt-Tab while the game still runs · Menu: a watched game menu is open
 //
 public enum AwayReason
 {

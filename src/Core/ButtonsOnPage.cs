@@ -1,10 +1,10 @@
 /*
- * Tracks whether the hint buttons are drawn, possibly owing a redraw, or removed, possibly
+ * Tracks whether the speed buttons are drawn, possibly owing a redraw, or removed, possibly
  * unconfirmed.
  */
 namespace TimeControl.Core;
 
-/// <summary>What the player is shown of the hold-button hints.</summary>
+/// <summary>What the player is shown of the speed buttons.</summary>
 public abstract record ButtonsOnPage
 {
     /// <summary>

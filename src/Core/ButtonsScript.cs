@@ -5,7 +5,7 @@ namespace TimeControl.Core;
 
 //
 //     What's here:
-//       - None: match · Draw: paint · Collect: push refresh · Remove: drop the bar
+//       - None: match · Draw: paint · Collect: take queued clicks · Remove: drop the bar
 //
 public enum ButtonsScript
 {

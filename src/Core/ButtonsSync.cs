@@ -1,7 +1,7 @@
 /*
- * Keeps the hint page in step with the wanted view, so the page is asked only when needed. Next
- * compares the wanted view with the remembered page state and picks draw, collect, remove or
- * nothing. After sending, AfterSending gives the state to remember. The caller keeps that value
+ * Keeps the speed buttons' page in step with the wanted view, so the page is asked only when
+ * needed. Next compares the wanted view with the remembered page state and picks draw, collect,
+ * remove or nothing. After sending, AfterSending gives the state to remember. The caller keeps that value
  * with the request so TakeReply can read the answer against it. The ButtonsOnPage value the caller
  * holds is the only shared state, and each method returns a new value rather than changing it.
  */
@@ -11,12 +11,12 @@ using System.Collections.Generic;
 namespace TimeControl.Core;
 
 /// <summary>
-/// What the hint page is, written down, so the server can be asked about it only when
+/// What the speed buttons' page is, written down, so the page can be asked about it only when
 /// there is something to ask.
 /// </summary>
 public static class ButtonsSync
 {
-    /// <summary>A reply that changes nothing, for the cards the reply doesn't speak for.</summary>
+    /// <summary>A reply that changes nothing, for replies that carry no clicks.</summary>
     private static readonly IReadOnlyList<int> NoClicks = Array.Empty<int>();
 
     /// <summary>What to send the page next.</summary>
@@ -68,7 +68,7 @@ public static class ButtonsSync
         // page was not shown.
         return (onPage, isOk, wasShownWhenSent) switch
         {
-            // The draw was answered while the player had the page: take the buttons it showed.
+            // The draw was answered while the player had the page: take the clicks it returned.
             (ButtonsOnPage.Drawn, _, true) when isOk => new ButtonsReply(onPage, SpeedButtons.Clicks(reply)),
             (ButtonsOnPage.Drawn, _, true) when HudPages.IsClosedReply(reply) =>
                 new ButtonsReply(onPage, NoClicks),

@@ -31,15 +31,15 @@ public static class ClockHour
     {
         secondOfDay = null;
         // Null reads as empty, and only surrounding whitespace is trimmed.
-        string quoted = (text ?? "").Trim().Replace(FullWidthColon, ':');
+        string normalized = (text ?? "").Trim().Replace(FullWidthColon, ':');
 
-        if (quoted.Length == 0)
+        if (normalized.Length == 0)
         {
             // Empty input succeeds with a null time.
             return true;
         }
 
-        string[] parts = quoted.Split(':');
+        string[] parts = normalized.Split(':');
 
         // More than one colon fails, as does an hour over 23.
         if (parts.Length > 2 || !TryPart(parts[0], 23, out int hour))

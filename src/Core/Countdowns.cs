@@ -20,12 +20,12 @@ public static class Countdowns
 {
     public const string ElementId = "tc-countdown";
 
-    private const int SecondsPerHour = 3600;
-    private const int SecondsPerDay = 86400;
+    private const int SecondsPerHour = ClockHour.Hour;
+    private const int SecondsPerDay = ClockHour.Day;
 
     // The clock's dawn and nightfall.
-    private const int DayStarts = 7 * SecondsPerHour;
-    private const int NightStarts = 19 * SecondsPerHour;
+    private const int DayStarts = ClockHour.Morning;
+    private const int NightStarts = AlertMemory.NightStartHour * SecondsPerHour;
 
     /// <summary>
     /// Seconds until night falls, or <c>null</c> if it is already night.
@@ -35,9 +35,9 @@ public static class Countdowns
         // Only the time of day matters. For example, 100000 seconds is 13600 seconds into the
         // second day, before DayStarts, so the result is null. A negative reading leaves a
         // negative remainder, which also counts as night.
-        int day = (int)(clockSeconds % SecondsPerDay);
+        int intoDay = (int)(clockSeconds % SecondsPerDay);
         // At 10:00 (36000) the result is 68400 - 36000 = 32400 seconds, nine hours.
-        return day is < DayStarts or >= NightStarts ? null : NightStarts - day;
+        return intoDay is < DayStarts or >= NightStarts ? null : NightStarts - intoDay;
     }
 
     /// <summary>

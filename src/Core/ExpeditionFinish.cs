@@ -28,7 +28,7 @@ public abstract record ExpeditionFinish
     public sealed record Finishing : ExpeditionFinish;
 
     /// <summary>A pause, level 0, is refused while the expedition ends.</summary>
-    public static bool RefusesSpeed(int level, bool isExpeditionEnding) => isExpeditionEnding && level == 0;
+    public static bool RefusesSpeed(int level, bool isExpeditionEnding) => isExpeditionEnding && level == PauseToggle.Paused;
 
     public static FinishStep Next(ExpeditionFinish state, FinishSnapshot seen) => state switch
     {

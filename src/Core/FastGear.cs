@@ -76,7 +76,7 @@ public static class FastGear
     {
         // A pause wins over the level.
         if (isPaused) return FastPress.FromPause;
-        return level == 3 ? FastPress.FromFastSpeed : FastPress.FromOtherSpeed;
+        return level == PauseToggle.Triple ? FastPress.FromFastSpeed : FastPress.FromOtherSpeed;
     }
 
     /// <summary>
@@ -88,8 +88,8 @@ public static class FastGear
     public static int GearAfter(int gear, int count, int level, FastPress from)
     {
         int valid = Valid(gear, count);
-        if (level == 0) return valid;
-        if (level != 3) return GamesOwn;
+        if (level == PauseToggle.Paused) return valid;
+        if (level != PauseToggle.Triple) return GamesOwn;
         return from switch
         {
             FastPress.FromFastSpeed  => valid == count ? GamesOwn : valid + 1,

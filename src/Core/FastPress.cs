@@ -1,13 +1,13 @@
 /*
- * How a fast hold started, by prior speed; FromOtherSpeed, value 0, is the default.
+ * How a press of Fastest started, by prior speed; FromOtherSpeed, value 0, is the default.
  */
 namespace TimeControl.Core;
 
 //
 //     What's here:
-//       - FromOtherSpeed   - Hold start from any other speed
-//       - FromPause        - Hold start while paused or frozen
-//       - FromFastSpeed    - Hold start while already fastest
+//       - FromOtherSpeed   - Press from any other speed
+//       - FromPause        - Press while paused or frozen
+//       - FromFastSpeed    - Press while already fastest
 //
 public enum FastPress
 {

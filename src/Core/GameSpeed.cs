@@ -15,6 +15,6 @@ public readonly record struct GameSpeed(
   {
     int running = PauseToggle.RunningLevel(level);
     // The gear is kept, floored at zero, only at running level 3; any other level gets gear 0.
-    return new(running, running == 3 ? Math.Max(gear, 0) : 0);
+    return new(running, running == PauseToggle.Triple ? Math.Max(gear, 0) : 0);
   }
 }

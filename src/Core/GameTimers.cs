@@ -23,7 +23,7 @@ public static class GameTimers
         => timer == GameTimer.Expedition && !isExpeditionOn ? GameTimer.Other : timer;
 
     /// <summary>True for the timers the pauses work under: the day clock, the countdown and expeditions.</summary>
-    public static bool IsWaitedOut(GameTimer timer)
+    public static bool IsPausable(GameTimer timer)
         => timer is GameTimer.DayClock or GameTimer.PrologueCountdown or GameTimer.Expedition;
 
     /// <summary>True before the disaster, while the prologue countdown runs.</summary>

@@ -5,9 +5,8 @@ namespace TimeControl.Core
     /// <summary>
     /// Arithmetic between the scaled and the unscaled clock.
     /// 
-    /// The game counts a song's position with <i>time scale</i>, while the countdown
-    /// and the HUD's clock run on the real one, so scaled and unscaled seconds of the
-    /// same progress are different numbers.
+    /// The camera's hover-test timer counts with <i>time scale</i>, so it stands still
+    /// while paused; TopUp gives the real time it missed.
     /// </summary>
     public static class HoverClock
     {

@@ -36,7 +36,7 @@ public abstract record IdlePause
     }
 
     public static bool CanFreeze(bool isIdleFreezeOn, GameTimer timer, bool isFastForwarding, bool isHoldingSpeedUp = false)
-        => isIdleFreezeOn && GameTimers.IsWaitedOut(timer) && !isFastForwarding && !isHoldingSpeedUp;
+        => isIdleFreezeOn && GameTimers.IsPausable(timer) && !isFastForwarding && !isHoldingSpeedUp;
 
     public static IdleStep Next(IdlePause state, IdleSnapshot seen, float delaySeconds) => state switch
     {

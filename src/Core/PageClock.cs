@@ -66,13 +66,13 @@ public static class PageClock
 
     public static string Script(PageClockUpdate update)
     {
-        string face = update.SlowLabel.Length == 0 ? "" : " " + Sanitize(update.SlowLabel);
+        string suffix = update.SlowLabel.Length == 0 ? "" : " " + Sanitize(update.SlowLabel);
         return "(function(){" +
             "try{" +
                 HudPages.FindFrame(HudPage.Home) +
                 "var s=w.eval('state');" +
                 "var t=String(s.i18n_speedSlow||''),b=t.replace(/ \\d+(\\.\\d+)?x$/,'')," +
-                $"n=b+'{face}';" +
+                $"n=b+'{suffix}';" +
                 "if(b.length&&t!==n)s.i18n_speedSlow=n;" +
                 "return 'ok';" +
             "}catch(e){return 'error: '+e;}" +

@@ -1,10 +1,10 @@
 /*
- * Holds the input to the queue-full auto-slow: the player's settings, and a snapshot taken at each
+ * Holds the input to the queue-empty auto-slow: the player's settings, and a snapshot taken at each
  * poll for one evaluation step.
  */
 namespace TimeControl.Core;
 
-/// <summary> Whether the queue-full auto-slow is on, and what it slows to. </summary>
+/// <summary> Whether the queue-empty auto-slow is on, and what it slows to. </summary>
 /// <param name="IsOn">Whether the auto-slow is on.</param>
 /// <param name="Target">Which speed the auto-slow writes.</param>
 public readonly record struct QueueSlowSettings(bool IsOn, QueueSlowTarget Target)
@@ -15,9 +15,9 @@ public readonly record struct QueueSlowSettings(bool IsOn, QueueSlowTarget Targe
     /// </summary>
     public GameSpeed TargetSpeed => Target switch
     {
-        QueueSlowTarget.Slow => new GameSpeed(4, 0),
-        QueueSlowTarget.Fast => new GameSpeed(2, 0),
-        _ => new GameSpeed(1, 0),
+        QueueSlowTarget.Slow => new GameSpeed(PauseToggle.Slow, 0),
+        QueueSlowTarget.Fast => new GameSpeed(PauseToggle.Double, 0),
+        _ => new GameSpeed(PauseToggle.Normal, 0),
     };
 }
 

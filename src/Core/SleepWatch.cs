@@ -4,7 +4,7 @@
  * together with a command. Nothing is stored here: the caller must pass each step's state into the
  * next call, starting from Start. Awake becomes Asleep when unpaused sleep is seen and a feature
  * is on, remembering the running speed. Asleep becomes WakePaused or Start at morning. WakePaused
- * returns to Start when the pause lifts or a busy day begins.
+ * returns to Start when the pause lifts or the character becomes busy (a new order).
  */
 using System;
 
@@ -42,8 +42,8 @@ public abstract record SleepWatch
     public sealed record Asleep(GameSpeed Before, bool IsHeld) : SleepWatch;
 
     /// <summary>
-    /// Awake, and paused on waking. Waiting for the pause to lift, or for a
-    /// business day to start.
+    /// Awake, and paused on waking. Waiting for the pause to lift, or for the
+    /// character to become busy (a new order).
     /// </summary>
     public sealed record WakePaused(GameSpeed ResumeAt, bool WasBusy) : SleepWatch;
 
@@ -93,8 +93,7 @@ public abstract record SleepWatch
 
             // Dropping the hold turns the morning's Restore into Nothing, while Before stays for
             // PauseOnWake to resume at.
-            Asleep cleared = asleep with { IsHeld = false };
-            return Stay(cleared);
+            return Stay(asleep with { IsHeld = false });
         }
 
         // Morning. Pause on waking, unless an expedition is being left, which
@@ -114,15 +113,14 @@ public abstract record SleepWatch
         if (!seen.IsPaused)
             return new SleepStep(Start, SleepCommand.LetTimeRun);
 
-        // A business day starting while paused resumes at the held speed.
+        // Becoming busy while paused resumes at the held speed.
         if (seen.IsBusy && !paused.WasBusy)
             return new SleepStep(Start, new SleepCommand.Resume(paused.ResumeAt));
 
-        // Still holding; remember whether the busy flag was seen.
-        WakePaused held = paused with { WasBusy = seen.IsBusy };
-        // WasBusy is refreshed every frame, so Resume fires only when busy goes from false to
-        // true; a day already busy at waking must end before another can trigger it.
-        return Stay(held);
+        // Still holding; remember whether the busy flag was seen. WasBusy is refreshed every
+        // frame, so Resume fires only when busy goes from false to true; a character already busy
+        // at waking must go idle before another order can trigger it.
+        return Stay(paused with { WasBusy = seen.IsBusy });
     }
 
     /// <summary>

@@ -30,11 +30,11 @@ public static class SpeedButtons
     /// <summary>The buttons, slowest first, and the icon on each.</summary>
     private static readonly Button[] Buttons =
     [
-        new(4, "i18n_speedSlow", Texts.SpeedSlow, "i18n_hotkeySpeedSlow", "<path d=\"M9 4v11l8-5.5z\"/><rect x=\"5\" y=\"17.5\" width=\"14\" height=\"2\" rx=\"1\"/>"),
-        new(1, "i18n_speedNormal", Texts.SpeedNormal, "i18n_hotkeySpeed1x", "<path d=\"M8 5v14l11-7z\"/>"),
-        new(2, "i18n_speedFast", Texts.SpeedFast, "i18n_hotkeySpeed2x", "<path d=\"M4 18l8.5-6L4 6v12zm9-12v12l8.5-6L13 6z\"/>"),
-        new(3, "i18n_speedMax", Texts.SpeedFastest, "i18n_hotkeySpeed3x", "<path d=\"M2 18l6-6-6-6v12zm7-12v12l6-6-6-6zm7 0v12l6-6-6-6z\"/>"),
-        new(0, "i18n_speedPause", Texts.SpeedPause, "i18n_hotkeySpeedPause", "<path d=\"M6 5h4v14H6zm8 0h4v14h-4z\"/>"),
+        new(PauseToggle.Slow, "i18n_speedSlow", Texts.SpeedSlow, "i18n_hotkeySpeedSlow", "<path d=\"M9 4v11l8-5.5z\"/><rect x=\"5\" y=\"17.5\" width=\"14\" height=\"2\" rx=\"1\"/>"),
+        new(PauseToggle.Normal, "i18n_speedNormal", Texts.SpeedNormal, "i18n_hotkeySpeed1x", "<path d=\"M8 5v14l11-7z\"/>"),
+        new(PauseToggle.Double, "i18n_speedFast", Texts.SpeedFast, "i18n_hotkeySpeed2x", "<path d=\"M4 18l8.5-6L4 6v12zm9-12v12l8.5-6L13 6z\"/>"),
+        new(PauseToggle.Triple, "i18n_speedMax", Texts.SpeedFastest, "i18n_hotkeySpeed3x", "<path d=\"M2 18l6-6-6-6v12zm7-12v12l6-6-6-6zm7 0v12l6-6-6-6z\"/>"),
+        new(PauseToggle.Paused, "i18n_speedPause", Texts.SpeedPause, "i18n_hotkeySpeedPause", "<path d=\"M6 5h4v14H6zm8 0h4v14h-4z\"/>"),
     ];
 
     /// <summary>
@@ -51,7 +51,7 @@ public static class SpeedButtons
 
     /// <summary>What the buttons show; while paused the pause button (level 0) is the one alight.</summary>
     public static SpeedButtonsView View(GameTimer timer, bool isPaused, int speedLevel, string slowLabel, bool isChinese = false) =>
-        new(Page(timer), isPaused ? 0 : speedLevel, slowLabel, isChinese);
+        new(Page(timer), isPaused ? PauseToggle.Paused : speedLevel, slowLabel, isChinese);
 
     /// <summary>Whether a reply from the buttons' scripts means they ran as they should.</summary>
     public static bool IsOk(string? reply) => reply == Ok || reply?.StartsWith(ClicksPrefix, System.StringComparison.Ordinal) == true;
@@ -166,7 +166,7 @@ public static class SpeedButtons
     /// <summary>Where the buttons go on the page.</summary>
     private static string Placement(HudPage page)
     {
-        string above;
+        string script;
         switch (page)
         {
             // The row is fixed on the body at the panel's right edge plus 14 px, rounded. For
@@ -176,20 +176,20 @@ public static class SpeedButtons
             // the style alone.
             case HudPage.Countdown:
                 // Fixed to the right of the bottom-left panel, and hidden while that panel is.
-                above = "var bl=d.querySelector('.bottom-left'),hid=!!bl&&w.getComputedStyle(bl).display==='none';var x=bl&&!hid?Math.round(bl.getBoundingClientRect().right)+14:30;put(d.body,'position:fixed;bottom:30px;left:'+x+'px;z-index:25;'+(hid?'display:none;':''));";
+                script = "var bl=d.querySelector('.bottom-left'),hid=!!bl&&w.getComputedStyle(bl).display==='none';var x=bl&&!hid?Math.round(bl.getBoundingClientRect().right)+14:30;put(d.body,'position:fixed;bottom:30px;left:'+x+'px;z-index:25;'+(hid?'display:none;':''));";
                 break;
             // put with empty CSS clears any fixed positioning the element carried from being
             // placed on the body.
             case HudPage.Home:
                 // The Home page's queue flow row, else its middle action group, else fixed at the bottom left.
-                above = "var p=d.querySelector('.queue-flow-wrapper')||d.querySelector('.action-group-middle');if(p)put(p,'');else put(d.body,'position:fixed;bottom:14px;left:84px;z-index:25;');";
+                script = "var p=d.querySelector('.queue-flow-wrapper')||d.querySelector('.action-group-middle');if(p)put(p,'');else put(d.body,'position:fixed;bottom:14px;left:84px;z-index:25;');";
                 break;
             default:
                 // Page only returns Countdown or Home. Any other page passed in through a view
                 // makes Script throw while building, rather than return a script.
                 throw new System.ArgumentOutOfRangeException(nameof(page), page, "a HUD page with no place for the speed buttons");
         }
-        return above;
+        return script;
     }
 
     /// <summary>The <c>[level, icon]</c> pairs, in the element's own markup.</summary>
@@ -206,8 +206,8 @@ public static class SpeedButtons
         {
             string name = button.Name.Pick(isChinese);
             // Only the slow button, level 4, carries the label. For example, a name "Slow" with
-            // the label "×0.5" becomes "Slow ×0.5".
-            string tooltip = button.Level == 4 ? name + suffix : name;
+            // the label "0.5x" becomes "Slow 0.5x".
+            string tooltip = button.Level == PauseToggle.Slow ? name + suffix : name;
             // Each entry reads level:['name key', quoted fallback, 'hotkey key']. The page script
             // shows state[name key] when the page has it and the fallback otherwise. It appends "
             // (" + state.i18n_hotkey + ":" + the hotkey + ")" only when the state has both
@@ -221,5 +221,5 @@ public static class SpeedButtons
     /// else the page queued.
     /// </summary>
     private static bool IsButtonLevel(int level) =>
-        level is >= 0 and <= 4;
+        level is >= PauseToggle.Paused and <= PauseToggle.Slow;
 }

@@ -42,9 +42,9 @@ public static class SpeedChip
         // Fast is checked first, so with both held the chip goes on the ×3 button. For example,
         // heldSlow 0.5 and heldFast 6 give (3, SlowGear.Label(6)).
         if (!isPaused && heldFast is float scale)
-            return new SpeedChipView(3, SlowGear.Label(scale));
-        if (!isPaused && heldSlow is float intensity)
-            return new SpeedChipView(4, SlowGear.Label(intensity));
+            return new SpeedChipView(PauseToggle.Triple, SlowGear.Label(scale));
+        if (!isPaused && heldSlow is float slowSpeed)
+            return new SpeedChipView(PauseToggle.Slow, SlowGear.Label(slowSpeed));
         // Pausing, or holding nothing, gives null, and Script turns null into the removal script.
         return null;
     }

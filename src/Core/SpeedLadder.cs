@@ -51,7 +51,7 @@ public static class SpeedLadder
     /// The level a scale is at, given the ×2 and ×3 scales: below ×2 it is ×1, below ×3 it is ×2, else ×3.
     /// </summary>
     public static int LevelFor(float scale, float doubleScale, float fastScale) =>
-        scale < doubleScale ? 1 : scale < fastScale ? 2 : 3;
+        scale < doubleScale ? PauseToggle.Normal : scale < fastScale ? PauseToggle.Double : PauseToggle.Triple;
 
     /// <summary>
     /// Insertion order sets priority, because AddIfNew keeps only the first rung at a scale. The
@@ -63,15 +63,15 @@ public static class SpeedLadder
         IReadOnlyList<float> fastMultiples, IReadOnlyList<float?> customs)
     {
         List<LadderStep> steps = [];
-        AddIfNew(steps, 1f, Level(1, 0));
-        AddIfNew(steps, doubleScale, Level(2, 0));
-        AddIfNew(steps, fastScale, Level(3, 0));
+        AddIfNew(steps, 1f, Level(PauseToggle.Normal, 0));
+        AddIfNew(steps, doubleScale, Level(PauseToggle.Double, 0));
+        AddIfNew(steps, fastScale, Level(PauseToggle.Triple, 0));
         for (int index = 0; index < slowSpeeds.Count; index++)
             AddIfNew(steps, slowSpeeds[index], new SpeedTarget.SlowSpeed(index));
         // Each held fast-forward multiple is a rung of its own, at the ×3 level's gear.
         for (int index = 0; index < fastMultiples.Count; index++)
-            if (FastGear.HeldScale(fastScale, fastMultiples[index]) is { } gear)
-                AddIfNew(steps, gear, Level(3, index + 1));
+            if (FastGear.HeldScale(fastScale, fastMultiples[index]) is { } heldScale)
+                AddIfNew(steps, heldScale, Level(PauseToggle.Triple, index + 1));
         // The custom speeds join the ladder where their scales put them.
         foreach (float? custom in customs)
             if (custom is float speed)

@@ -31,9 +31,9 @@ public static class SpeedTargets
     {
         return target switch
         {
-            SpeedTarget.Level live => live.Speed.Gear > 0
-                                          ? $"speed level {live.Speed.Level} on fast gear {live.Speed.Gear}"
-                                          : $"speed level {live.Speed.Level}",
+            SpeedTarget.Level level => level.Speed.Gear > 0
+                                          ? $"speed level {level.Speed.Level} on fast gear {level.Speed.Gear}"
+                                          : $"speed level {level.Speed.Level}",
             SpeedTarget.SlowSpeed slow => $"slow speed {slow.Index + 1}",
             SpeedTarget.Custom custom => "custom speed " + SlowGear.Label(custom.Scale),
             _ => throw new ArgumentOutOfRangeException(nameof(target), target, "a speed target with no description"),

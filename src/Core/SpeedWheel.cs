@@ -55,11 +55,11 @@ public static class SpeedWheel
         var bindings =
             "for(var i=0;i<fs.length;i++){var c=fs[i].contentWindow;if(!c)continue;"
 
-              // The wheel only means something where the countdown is drawn.
+              // The wheel only means something on the countdown and home pages.
           + $"try{{if(!/\\/({HudPages.FileName(HudPage.Countdown)}|{HudPages.FileName(HudPage.Home)})\\.html/i.test(String(c.location)))continue;}}catch(e){{continue;}}"
 
               // The flag sits on the frame's window, so listeners hooked earlier follow the latest
-              // phase, and an element that is already hooked is skipped.
+              // on/off setting, and an element that is already hooked is skipped.
           + $"c.{IsOnFlag}={(isOn ? "true" : "false")};"
 
           + $"var gs=c.document.querySelectorAll('.speed-controls');"

@@ -1,5 +1,5 @@
 /*
- * Holds every text the mod shows as fixed Phrase pairs, each with an English and a Chinese form.
+ * Holds texts the mod shows as fixed Phrase pairs, each with an English and a Chinese form.
  * Callers take a phrase field and call Pick with the current language flag to get the string to
  * display. All gathers the same phrases into one list for code that needs to walk them all.
  * Nothing here changes after type initialisation.
@@ -19,8 +19,8 @@ public readonly record struct Phrase(string En, string Zh)
     public string Pick(bool isChinese) => isChinese ? Zh : En;
 }
 
-// Every English and Chinese text the mod shows: the pause reasons on the HUD
-// line and the speed labels on the wait menu.
+// English and Chinese texts the mod shows: the pause reasons on the HUD
+// line and the speed button tooltips.
 public static class Texts
 {
     // The reasons named when time pauses, shown on the HUD line.
@@ -58,7 +58,7 @@ public static class Texts
     public static readonly Phrase PausedInBackground = new("Paused: in background", "已暂停：游戏在后台");
     public static readonly Phrase PausedMenuOpen = new("Paused: menu open", "已暂停：界面已打开");
 
-    // The speed labels for the wait menu, named by intent not by multiplier.
+    // The speed button tooltips, named by intent not by multiplier.
     public static readonly Phrase SpeedSlow = new("Slow", "慢速");
     /// <summary>
     /// These labels name intent, so the multiplier each one maps to is set outside this file.
@@ -67,8 +67,7 @@ public static class Texts
     public static readonly Phrase SpeedFast = new("Fast", "快速");
     public static readonly Phrase SpeedFastest = new("Fastest", "极速");
     /// <summary>
-    /// Pause sits among the speed labels, so the wait menu offers pausing as one of its speed
-    /// choices.
+    /// Pause sits among the speed labels as the pause button's tooltip.
     /// </summary>
     public static readonly Phrase SpeedPause = new("Pause", "暂停");
 

@@ -125,8 +125,8 @@ public static class WaitMenu
             new(Morning, WaitTexts.Morning.Pick(isChinese), canWait),
         };
         // The alarm item exists only when an alarm second is set.
-        if (input.AlarmSecond is { } alarmHour)
-            wait.Add(new WaitMenuItem(AlarmHour, WaitTexts.Alarm.Pick(isChinese) + ClockHour.Label(alarmHour), canWait));
+        if (input.AlarmSecond is { } alarmSecond)
+            wait.Add(new WaitMenuItem(AlarmHour, WaitTexts.Alarm.Pick(isChinese) + ClockHour.Label(alarmSecond), canWait));
         wait.Add(new WaitMenuItem(Brew, WaitTexts.BrewDone.Pick(isChinese), canWait && input.IsBrewing));
         wait.Add(new WaitMenuItem(Queue, WaitTexts.QueueDone.Pick(isChinese), canWait && input.IsBusy));
         lines.Add(new WaitMenuLine(WaitTexts.WaitButton.Pick(isChinese), wait));
@@ -168,7 +168,7 @@ public static class WaitMenu
         int? alarmSecond, long? brewDoneAt, bool isBusy)
         => choice.Kind switch
         {
-            WaitKind.Morning => new WaitGoal.At(reading.Next(25200), WaitKind.Morning),
+            WaitKind.Morning => new WaitGoal.At(reading.Next(ClockHour.Morning), WaitKind.Morning),
             WaitKind.AlarmHour when alarmSecond is { } second
                 => new WaitGoal.At(reading.Next(second), WaitKind.AlarmHour),
             WaitKind.Hours when choice.Hours > 0
@@ -301,7 +301,7 @@ public static class WaitMenu
     /// <summary>@see Script</summary>
     private static string Lines(IReadOnlyList<WaitMenuLine> lines)
     {
-        // Produces e.g. [["Wait until",[[1,"Morning",true],[3,"Brew done",false]]]], the D array
+        // Produces e.g. [['Wait until',[[1,'Morning',true],[3,'Brew done',false]]]], the D array
         // the script walks as D[i][0] text and D[i][1] items.
         var sb = new StringBuilder("[");
         for (var i = 0; i < lines.Count; i++)

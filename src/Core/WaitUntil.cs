@@ -39,7 +39,7 @@ public abstract record WaitUntil
         // speed.
         var before = state is Waiting s ? s.Before : state is AfterSleep t ? t.Before : running;
         // A negative gear is clamped to zero, e.g. fastestGear -1 gives GameSpeed(3, 0).
-        var speed = new GameSpeed(3, Math.Max(fastestGear, 0));
+        var speed = new GameSpeed(PauseToggle.Triple, Math.Max(fastestGear, 0));
         return new WaitStep(new Waiting(goal, before, timer), new WaitCommand.FastForward(speed));
     }
 
@@ -134,7 +134,7 @@ public abstract record WaitUntil
         // Example: 0.2 s already empty plus 0.15 s elapsed is 0.35, which is not below 0.3, so the
         // wait arrives.
         var empty = queue.EmptySeconds + seen.ElapsedSeconds;
-        if (empty < 0.3f)
+        if (empty < QueueRunOut.SettleSeconds)
             return Stay(waiting with { Goal = new WaitGoal.QueueDone(empty) });
 
         return new WaitStep(Start, new WaitCommand.Arrive(waiting.Before));

@@ -173,7 +173,7 @@ public class PauseMachineTests
     [Fact]
     public void MenuFreezeNext()
     {
-        var games = new MenuFreeze.Games();
+        var games = new MenuFreeze.GamesOwn();
 
         Equal(new FreezeStep(MenuFreeze.Start, false), MenuFreeze.Next(games, new(false, true, false, 0.1f)));
         Equal(new FreezeStep(games, false), MenuFreeze.Next(games, new(true, true, false, 0.1f)));
