@@ -340,7 +340,7 @@ namespace TimeControl
                     onQueueEmpty.Value == QueueEmptyAction.Slow, slowSpeed.Value);
                 // Only the Pause action reaches the alert settings; Slow travels in queueSlowing
                 // instead.
-                var moduleAlerts = ClockTicker.Settings.Alerts with
+                var alertSettings = ClockTicker.Settings.Alerts with
                 {
                     IsQueueEmptyOn = IsQueuePauseOn,
                     MoreOn = additions,
@@ -348,10 +348,10 @@ namespace TimeControl
                 };
                 // The with expression gives a new Settings value carrying the same members with the
                 // updated Alerts, and the whole value is assigned back to ClockTicker.Settings below.
-                var alerts = ClockTicker.Settings with { Alerts = moduleAlerts };
+                var clockSettings = ClockTicker.Settings with { Alerts = alertSettings };
                 // Settings, Away and QueueSlowing are all replaced on every run, so a screen or
                 // queue change takes effect through the same Apply as an alert change.
-                ClockTicker.Settings = alerts;
+                ClockTicker.Settings = clockSettings;
                 ClockTicker.Away = away;
                 ClockTicker.QueueSlowing = queueSlowing;
                 ClockTicker.LowNeedPercent = AlertMemory.ClampPercent(lowNeedPercent.Value);

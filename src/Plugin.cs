@@ -88,7 +88,7 @@ public sealed class Plugin : BasePlugin
             "时间会一直走到你下达下一个指令。");
         // The raw value is not used directly: IdlePause.ClampDelay passes it through before it
         // reaches ClockSettings.
-        ConfigEntry<float> idleDelay = Config.Bind("Clock", "IdleFreezeDelaySeconds", 3.0f,
+        ConfigEntry<float> idleDelay = Config.Bind("Clock", "IdleFreezeDelaySeconds", IdlePause.DefaultDelaySeconds,
             new ConfigDescription(
                 "How many real seconds your character stands idle before the game pauses, so a " +
                 "short gap between two orders does not pause it. 0 pauses as soon as nothing is queued.\n" +
@@ -193,7 +193,7 @@ public sealed class Plugin : BasePlugin
             "外出探索时只有开启 TimeControlOnExpeditions 才会显示。");
         // Passed raw to PauseOverlay.Css, while the log line shows it through
         // PauseOverlay.ClampOpacity.
-        ConfigEntry<float> pauseOverlayOpacity = Config.Bind("Display", "PauseOverlayOpacity", 0.5f,
+        ConfigEntry<float> pauseOverlayOpacity = Config.Bind("Display", "PauseOverlayOpacity", PauseOverlay.DefaultOpacity,
             "How visible the game's own paused banner across the lower middle of the screen is, " +
             "from 0 (hidden) to 1 (as the game draws it). Lower values let you read the phone's " +
             "reply choices under it. Clicks always pass through the banner.\n" +

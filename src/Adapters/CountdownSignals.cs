@@ -85,10 +85,10 @@ internal static class CountdownSignals
             {
                 continue;
             }
-            CrisisEventConfig? zombie = config?.GetCrisisEvents(args._EventId_k__BackingField);
+            CrisisEventConfig? crisis = config?.GetCrisisEvents(args._EventId_k__BackingField);
             // A missing config entry also fails this check, because a null show type never equals
             // WaveShowType, so such events are skipped.
-            if (zombie?._CrisisShowType_k__BackingField != WaveShowType)
+            if (crisis?._CrisisShowType_k__BackingField != WaveShowType)
             {
                 continue;
             }

@@ -37,12 +37,12 @@ internal static class GameClock
     /// </summary>
     public static GameTimer Timer(GameTimeManager time)
     {
-        ITimer? delegateTimer = time.Timer;
-        CountDownTimer? countDown = delegateTimer?.TryCast<CountDownTimer>();
+        ITimer? timer = time.Timer;
+        CountDownTimer? countDown = timer?.TryCast<CountDownTimer>();
         return GameTimers.Classify(
-            delegateTimer?.TryCast<CountUpTimer>() != null,
+            timer?.TryCast<CountUpTimer>() != null,
             countDown != null,
-            delegateTimer?.TryCast<FrozenTimer>() != null,
+            timer?.TryCast<FrozenTimer>() != null,
             time.WorldStateType == WorldStateType.Expedition,
             countDown?.IsCompleted ?? false);
     }

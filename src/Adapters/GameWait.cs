@@ -24,7 +24,7 @@ namespace TimeControl.Adapters
         private const int TimedRewardEvent = 10;
         private static bool _isEnterHooked;
         private static bool _isEntered;
-        private static nint _worldAtEntry;
+        private static nint _clockAtEntry;
         /// <summary>
         /// Last complete scan result; BrewDoneAt keeps returning it while a new scan is still in
         /// progress.
@@ -77,9 +77,9 @@ namespace TimeControl.Adapters
         /// recorded just before EnterBattle ran; while the recorded object is still passed in, the
         /// mark stays pending.
         /// </summary>
-        public static bool TakeEntered(nint world)
+        public static bool TakeEntered(nint clock)
         {
-            if (!_isEntered || world == _worldAtEntry)
+            if (!_isEntered || clock == _clockAtEntry)
             {
                 return false;
             }
@@ -193,7 +193,7 @@ namespace TimeControl.Adapters
                 // Scales the slept time against the converted three-hour span. Example: slept
                 // equal to threeHours gives 3.0; half of it gives 1.5. A span of zero or less
                 // gives 0 instead of dividing.
-                float hours = threeHours > 0f ? slept / threeHours * 3f : 0f;
+                float hours = threeHours > 0f ? slept / threeHours * SleepRest.MinHours : 0f;
                 WakeReward reward = SleepRest.Plan(SleepRest.EarnsBuff(slept, threeHours), HasFinishStep(trees, sleep), IsRewardPending(sleep));
                 // Clearing first drops a hold left over from an earlier wake, so at most this
                 // sleep's id is held.
@@ -221,8 +221,8 @@ namespace TimeControl.Adapters
                         // The held-back message depends on whether the buff prefix was actually
                         // installed.
                         return _isBuffHooked
-                            ? $"ended the sleep after {hours:0.0} h, under {3f:0} h so Vim and Vigor held back"
-                            : $"ended the sleep after {hours:0.0} h, under {3f:0} h, but Vim and Vigor could not be held back";
+                            ? $"ended the sleep after {hours:0.0} h, under {SleepRest.MinHours:0} h so Vim and Vigor held back"
+                            : $"ended the sleep after {hours:0.0} h, under {SleepRest.MinHours:0} h, but Vim and Vigor could not be held back";
                 }
             }
             catch (Exception ex)
@@ -308,7 +308,7 @@ namespace TimeControl.Adapters
                     }
                     // Finish time in seconds: the end hour times 3600, plus the 60-second margin.
                     // Example: StartHour 100 and TotalHours 8 give 108 × 3600 + 60 = 388860.
-                    long doneAt = ((long)brew.StartHour + brew.TotalHours) * 3600L + BrewDoneMarginSeconds;
+                    long doneAt = ((long)brew.StartHour + brew.TotalHours) * ClockHour.Hour + BrewDoneMarginSeconds;
                     if (_brewScanEarliest.HasValue && doneAt >= _brewScanEarliest.Value)
                     {
                         continue;
@@ -345,11 +345,11 @@ namespace TimeControl.Adapters
                 GameTimeManager clock = GameClock.Find();
                 // Records the clock object that exists before entry; TakeEntered waits for a
                 // different one. Zero is stored when no clock is found.
-                _worldAtEntry = clock == null ? IntPtr.Zero : clock.Pointer;
+                _clockAtEntry = clock == null ? IntPtr.Zero : clock.Pointer;
             }
             catch (Exception ex)
             {
-                _worldAtEntry = IntPtr.Zero;
+                _clockAtEntry = IntPtr.Zero;
                 Fail("marking a save being entered", ex);
             }
         }

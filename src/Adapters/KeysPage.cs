@@ -37,8 +37,8 @@ namespace TimeControl.Adapters
             _countdownReply = new PageReply("countdowns", log);
             // Both wheel callbacks are made once and reused for every send, and each remembers
             // whether its script turned the wheel on or off.
-            _onWheelOnReply = (Il2CppSystem.Action<string>)new Action<string>(reply => TakeWheelReply(true, reply));
-            _onWheelOffReply = (Il2CppSystem.Action<string>)new Action<string>(reply => TakeWheelReply(false, reply));
+            _onWheelOnReply = new Action<string>(reply => TakeWheelReply(true, reply));
+            _onWheelOffReply = new Action<string>(reply => TakeWheelReply(false, reply));
         }
 
         public void SyncWheel(bool isOn, bool isPollDue, int generation)
@@ -93,7 +93,7 @@ namespace TimeControl.Adapters
         {
             bool isConfirmed = SpeedWheel.IsOk(reply);
             int steps = SpeedWheel.Steps(reply);
-            _wheelReply.Take(isConfirmed ? "ok" : reply);
+            _wheelReply.Take(isConfirmed ? PageReply.Ok : reply);
             // Confirmation only counts when the reply's on/off matches the state last sent, so a
             // late reply to an older script cannot confirm a newer one.
             if (isConfirmed && wasOn && _isLastWheelSentOn)
@@ -127,7 +127,7 @@ namespace TimeControl.Adapters
                 return;
             }
             // The lambda captures this label, so its reply can only confirm this exact send.
-            if (!WebUi.Send(view, OrderFinish.Script(label), (Il2CppSystem.Action<string>)new Action<string>(reply => ConfirmOrder(label, reply)), _orderReply))
+            if (!WebUi.Send(view, OrderFinish.Script(label), new Action<string>(reply => ConfirmOrder(label, reply)), _orderReply))
             {
                 return;
             }
@@ -163,7 +163,7 @@ namespace TimeControl.Adapters
             }
             // Works the same way as the order label: the captured text ties the reply to this
             // send.
-            if (!WebUi.Send(view, Countdowns.Script(text), (Il2CppSystem.Action<string>)new Action<string>(reply => ConfirmCountdown(text, reply)), _countdownReply))
+            if (!WebUi.Send(view, Countdowns.Script(text), new Action<string>(reply => ConfirmCountdown(text, reply)), _countdownReply))
             {
                 return;
             }

@@ -100,10 +100,10 @@ internal static class MoreAlertSignals
         int? illnesses = on.Has(Alert.Sick) ? Try("reading illnesses", world, Ailments) : null;
         // The null-conditional turns a missing wave manager into null, which Try passes on as no
         // value, the same as a read that throws.
-        int? wave = on.Has(Alert.HouseHit) ? Try("reading the wave's damage to the house", world, w => w._TowerWaveManager?.waveStructureDamage) : null;
-        int? trap = on.Has(Alert.TrapHit) ? Try("reading the wave's damage to traps", world, w => w._TowerWaveManager?.waveDeviceDamage) : null;
+        int? houseDamage = on.Has(Alert.HouseHit) ? Try("reading the wave's damage to the house", world, w => w._TowerWaveManager?.waveStructureDamage) : null;
+        int? trapDamage = on.Has(Alert.TrapHit) ? Try("reading the wave's damage to traps", world, w => w._TowerWaveManager?.waveDeviceDamage) : null;
         bool? powerOut = on.Has(Alert.PowerOut) ? Try("reading the power", world, w => w._PowerManager?.IsPowerOff()) : null;
-        return new AlertReadings(hour, needs, illnesses, wave, trap, powerOut,
+        return new AlertReadings(hour, needs, illnesses, houseDamage, trapDamage, powerOut,
             on.Has(Alert.PhoneMessage) ? messages?.Unread : null,
             on.Has(Alert.TradeMessage) ? messages?.Trade : null,
             on.Has(Alert.PlantRipe) ? ripeCrops : 0);

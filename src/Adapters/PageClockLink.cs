@@ -142,11 +142,9 @@ internal sealed class PageClockLink
     {
         _chipReply.Take(reply);
         if (!HudPages.IsSettled(reply)) return;
-        SpeedChipView? sentNow = sent;
-        SpeedChipView? sentLast = _lastChipSent;
         // Compares the captured view with the last one sent, so a reply for an earlier view does
         // not confirm a newer one.
-        if (sentNow == sentLast) _isLastChipConfirmed = true;
+        if (sent == _lastChipSent) _isLastChipConfirmed = true;
     }
 
     /// <summary>Sends the pause overlay styles when they are about to change or a periodic refresh
@@ -237,7 +235,7 @@ internal sealed class PageClockLink
         ButtonsReply accepted = ButtonsSync.TakeReply(_buttonsOnPage, wasShownWhenSent, reply);
         // Any reply that SpeedButtons.IsOk accepts reaches the tracker as plain "ok"; other
         // replies reach it unchanged.
-        _buttonsReply.Take(SpeedButtons.IsOk(reply) ? "ok" : reply);
+        _buttonsReply.Take(SpeedButtons.IsOk(reply) ? PageReply.Ok : reply);
         _buttonsOnPage = accepted.OnPage;
         if (accepted.Clicks.Count == 0) return;
         _speedClicks.AddRange(accepted.Clicks);

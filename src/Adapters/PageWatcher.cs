@@ -11,7 +11,7 @@ using Vuplex.WebView;
 namespace TimeControl.Adapters;
 
 /// <summary>Reads the slow page through the embedded-browser engine and keeps the latest read taken
-/// in, with a count of how many have been taken.</summary>
+/// in, with a count of how many times the page has changed.</summary>
 internal sealed class PageWatcher
 {
     readonly PageReply _reply;
@@ -24,7 +24,7 @@ internal sealed class PageWatcher
         _onReply = new Action<string>(r => Take(r));
     }
 
-    /// <summary>How many page reads have been taken in.</summary>
+    /// <summary>How many times a page read has found the page changed.</summary>
     public int Generation => _seen.Number;
 
     /// <summary>The settings pane's part of the latest page read taken in, or null before the first
@@ -44,7 +44,7 @@ internal sealed class PageWatcher
         PageLook? look = PageWatch.Read(reply);
         // A reply that parses is reported to the tracker as "ok"; otherwise the raw reply is
         // passed on.
-        _reply.Take(look is not null ? "ok" : reply);
+        _reply.Take(look is not null ? PageReply.Ok : reply);
         _seen = PageWatch.Next(_seen, look);
     }
 }

@@ -87,13 +87,12 @@ internal sealed class WaitPageLink
                 return;
             }
 
-            string built = script;
             if (
                 !WebUi.Send(
                     view,
-                    built.Length > 0 ? built : WaitMenu.RemovalScript(),
+                    script.Length > 0 ? script : WaitMenu.RemovalScript(),
                     DelegateSupport.ConvertDelegate<Il2CppSystem.Action<string>>(
-                        (Action<string>)TakeReply(built)
+                        TakeReply(script)
                     ),
                     _reply
                 )
@@ -104,7 +103,7 @@ internal sealed class WaitPageLink
                 return;
             }
 
-            _lastSent = built;
+            _lastSent = script;
             _isLastSentConfirmed = false;
             _sentGeneration = generation;
             // Returning here keeps the collect below from going out in the same call.

@@ -55,12 +55,12 @@ internal static class Workbench
                 return false;
             }
 
-            Il2CppSystem.Collections.Generic.Dictionary<long, ToolTableData>.Enumerator jobList =
+            Il2CppSystem.Collections.Generic.Dictionary<long, ToolTableData>.Enumerator entries =
                 jobs.GetEnumerator();
             // Walks the Il2Cpp dictionary with its own enumerator and stops at the first match.
-            while (jobList.MoveNext())
+            while (entries.MoveNext())
             {
-                ToolTableData job = jobList.Current.Value;
+                ToolTableData job = entries.Current.Value;
                 // Null entries are skipped and never count as crafting.
                 if (job != null && job.State == MakingState)
                 {
@@ -93,14 +93,14 @@ internal static class Workbench
 
             // An empty set means the map was read and no job is making.
             HashSet<long> uids = new();
-            Il2CppSystem.Collections.Generic.Dictionary<long, ToolTableData>.Enumerator jobList =
+            Il2CppSystem.Collections.Generic.Dictionary<long, ToolTableData>.Enumerator entries =
                 jobs.GetEnumerator();
-            while (jobList.MoveNext())
+            while (entries.MoveNext())
             {
                 // The property pattern also rejects null values.
-                if (jobList.Current.Value is { State: MakingState })
+                if (entries.Current.Value is { State: MakingState })
                 {
-                    uids.Add(jobList.Current.Key);
+                    uids.Add(entries.Current.Key);
                 }
             }
 
