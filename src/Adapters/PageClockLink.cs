@@ -46,7 +46,7 @@ internal sealed class PageClockLink
     /// <summary>The page read the buttons were last drawn for, and the view whose markup the page holds.</summary>
     int _buttonsGeneration;
     SpeedButtonsView? _drawnScriptView;
-    /// <summary>Button presses reported by the buttons card (1 to 4), not yet taken.</summary>
+    /// <summary>Button presses reported by the speed buttons (levels 0 to 4), not yet taken.</summary>
     readonly List<int> _speedClicks = new();
     string _lastClockSent = "";
     /// <summary>
